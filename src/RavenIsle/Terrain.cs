@@ -103,14 +103,14 @@ namespace RavenIsle {
 
     [HarmonyPatch(typeof(Player), "EdgeOfWorldKill")]
     [HarmonyPrefix, HarmonyPriority(Priority.Last)]
-    static void EdgeKill(Player __instance, ref bool __runOriginal) {
-      if (InOurSea(__instance.transform.position)) __runOriginal = false;
+    static bool EdgeKill(Player __instance) {
+      return !InOurSea(__instance.transform.position);
     }
 
     [HarmonyPatch(typeof(Ship), "ApplyEdgeForce")]
     [HarmonyPrefix, HarmonyPriority(Priority.Last)]
-    static void EdgeForce(Ship __instance, ref bool __runOriginal) {
-      if (InOurSea(__instance.transform.position)) __runOriginal = false;
+    static bool EdgeForce(Ship __instance) {
+      return !InOurSea(__instance.transform.position);
     }
 
     [HarmonyPatch(typeof(WaterVolume), "Start")]

@@ -9,6 +9,7 @@ public static class IsleTerrain {
  public const double GateLanding=10;
  public static int RidgeCount=>Ridges.Length; public static void RidgeInfo(int i,out double angle,out IsleRegion a,out IsleRegion b,out bool gate){var r=Ridges[i];angle=r.Angle;a=r.A;b=r.B;gate=r.Gate;} static volatile bool s_ridgesReady;
  public const float ArenaRadius=52;
+ public static void GatePos(bool ember,out double x,out double z,out double yaw){EnsureRidges();var r=Ridges[ember?0:1];x=r.GateX;z=r.GateZ;yaw=r.GateFacing;}
  public static bool InRealmWorld(float wx,float wz){float dx=wx-CenterX,dz=wz-CenterZ;return dx*dx+dz*dz<RealmRadius*RealmRadius;}
  public static double AngleDeg(double x,double z){double a=Math.Atan2(x,z)*180/Math.PI;return a;} public static double AngDist(double a,double b){double d=Math.Abs(a-b)%360; return d>180?360-d:d;} public static double AngDiff(double a,double b){double d=(a-b)%360;if(d>180)d-=360;if(d<-180)d+=360;return d;}
  public static void Warp(double x,double z,out double wx,out double wz){wx=x+62*IsleNoise.Fbm(x/300+7.3,z/300-1.9,3)+14*IsleNoise.Noise(x/90-3,z/90+5);wz=z+62*IsleNoise.Fbm(x/300-4.4,z/300+8.2,3)+14*IsleNoise.Noise(x/90+9,z/90-2);}

@@ -1,0 +1,87 @@
+// Stand-in for Jotunn's configs (not Jotunn's code): written from RavenIsle's calls.
+using System.Collections.Generic;
+
+namespace Jotunn.Configs
+{
+    public partial class ItemConfig
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+    }
+
+    public partial class RequirementConfig
+    {
+        public string Item { get; set; }
+        public int Amount { get; set; } = 1;
+        public int AmountPerLevel { get; set; }
+        public bool Recover { get; set; }
+    }
+
+    public partial class PieceConfig
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string PieceTable { get; set; }
+        public string Category { get; set; }
+        public string CraftingStation { get; set; }
+        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
+    }
+
+    public partial class DropConfig
+    {
+        public string Item { get; set; }
+        public int MinAmount { get; set; } = 1;
+        public int MaxAmount { get; set; } = 1;
+        public float Chance { get; set; } = 100f;
+        public bool OnePerPlayer { get; set; }
+        public bool LevelMultiplier { get; set; } = true;
+    }
+
+    public partial class CreatureConfig
+    {
+        public string Name { get; set; }
+        public Character.Faction? Faction { get; set; }
+        public DropConfig[] DropConfigs { get; set; } = new DropConfig[0];
+
+        public void AddDropConfig(DropConfig dropConfig)
+        {
+            var list = new List<DropConfig>(DropConfigs) { dropConfig };
+            DropConfigs = list.ToArray();
+        }
+    }
+
+    public static partial class PieceTables
+    {
+        public const string Hammer = "_HammerPieceTable";
+        public const string Cultivator = "_CultivatorPieceTable";
+        public const string Hoe = "_HoePieceTable";
+    }
+
+    public static partial class PieceCategories
+    {
+        public const string Misc = "Misc";
+        public const string Crafting = "Crafting";
+        public const string BuildingWorkbench = "BuildingWorkbench";
+        public const string BuildingStonecutter = "BuildingStonecutter";
+        public const string Furniture = "Furniture";
+        public const string All = "All";
+    }
+
+    public static partial class CraftingStations
+    {
+        public const string None = "";
+        public const string Workbench = "piece_workbench";
+        public const string Forge = "forge";
+        public const string Stonecutter = "piece_stonecutter";
+        public const string Cauldron = "piece_cauldron";
+        public const string ArtisanTable = "piece_artisanstation";
+        public const string BlackForge = "blackforge";
+        public const string GaldrTable = "piece_magetable";
+    }
+
+    // What a config manager shows for a setting; IsAdminOnly: only the server's admin may change it.
+    public partial class ConfigurationManagerAttributes
+    {
+        public bool IsAdminOnly { get; set; }
+    }
+}

@@ -1,0 +1,36 @@
+// Stand-in for Jotunn's utilities (not Jotunn's code): written from RavenIsle's calls.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel
+    {
+        NotEnforced,
+        VersionCheckOnly,
+        EveryoneMustHaveMod,
+        ClientMustHaveMod,
+        ServerMustHaveMod
+    }
+
+    public enum VersionStrictness
+    {
+        None,
+        Major,
+        Minor,
+        Patch
+    }
+
+    // Only read by Jotunn's version check when a client joins a server; one process here has nothing to check.
+    [AttributeUsage(AttributeTargets.Class)]
+    public partial class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; set; }
+        public VersionStrictness EnforceSameVersion { get; set; }
+
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+    }
+}

@@ -1,0 +1,89 @@
+// Stand-in for Valheim's ZNet and World (not the game's code): written from RavenIsle's calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+// A world: its name and id, and (stand-in) its save, kept in memory for the process.
+public partial class World
+{
+    public string m_name = "";
+    public long m_uid;
+    public string m_seedName = "";
+    public int m_seed;
+
+    public List<ZDO> m_savedZDOs;
+    public List<string> m_savedKeys;
+    public List<ZoneSystem.LocationInstance> m_savedLocations;
+    public double m_savedTime;
+
+    public World(string name, long uid)
+    {
+        m_name = name;
+        m_uid = uid;
+        m_seedName = name;
+        m_seed = name.GetStableHashCode();
+    }
+}
+
+// The network: here one process, a server hosted by the local player.
+public partial class ZNet : MonoBehaviour
+{
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public static ZNet instance;
+    public static World m_world;
+    public static World World => m_world;
+
+    public double m_netTime = 2100.0;
+    public Vector3 m_referencePosition;
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void Update()
+    {
+        m_netTime += Time.deltaTime;
+        UpdatePlayerList();
+    }
+
+    // The local player first in the player list (others added there by a test stay).
+    public void UpdatePlayerList()
+    {
+        Player p = Player.m_localPlayer;
+        var me = new PlayerInfo { m_name = Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "", m_host = "local", m_publicPosition = true };
+        if (p != null)
+        {
+            me.m_position = p.transform.position;
+            ZNetView nview = p.GetComponent<ZNetView>();
+            if (nview != null && nview.GetZDO() != null) me.m_characterID = nview.GetZDO().m_uid;
+        }
+        if (m_players.Count > 0 && m_players[0].m_host == "local") m_players[0] = me;
+        else m_players.Insert(0, me);
+    }
+
+    public static long GetUID() => ZDOMan.GetSessionID();
+    public bool IsServer() => true;
+    public bool IsDedicated() => false;
+    public double GetTimeSeconds() => m_netTime;
+    public DateTime GetTime() => new DateTime((long)(m_netTime * 10000000.0));
+    public string GetWorldName() => m_world != null ? m_world.m_name : null;
+    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
+    public List<PlayerInfo> GetPlayerList() => m_players;
+    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
+    public Vector3 GetReferencePosition() => m_referencePosition;
+}
