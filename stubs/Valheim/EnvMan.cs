@@ -40,7 +40,4 @@ public partial class EnvMan : MonoBehaviour
         }
         m_wind = new Vector4(dir.x, dir.y, dir.z, intensity);
     }
-
-    public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
-    public float GetWindIntensity() => m_wind.w;
 }

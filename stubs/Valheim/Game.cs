@@ -199,7 +199,10 @@ public partial class Game : MonoBehaviour
         if (Minimap.instance != null) profile.SetMapData(Minimap.instance.GetMapData());
 
         world.m_savedZDOs = new List<ZDO>();
-        foreach (ZDO zdo in ZDOMan.instance.m_objects) world.m_savedZDOs.Add(zdo.Clone());
+        foreach (ZDO zdo in ZDOMan.instance.m_objects)
+        {
+            if (zdo.Persistent) world.m_savedZDOs.Add(zdo.Clone());
+        }
         world.m_savedKeys = ZoneSystem.instance.GetGlobalKeys();
         world.m_savedLocations = new List<ZoneSystem.LocationInstance>(ZoneSystem.instance.m_locationInstances.Values);
         world.m_savedTime = ZNet.instance.m_netTime;
@@ -212,9 +215,5 @@ public partial class Game : MonoBehaviour
         foreach (ZDO zdo in ZDOMan.instance.m_objects) zdo.m_valid = false;
         DestroyImmediate(ZNet.instance.gameObject);
         Player.m_localPlayer = null;
-        ZNet.m_world = null;
-        ZDOMan.instance = null;
-        ZRoutedRpc.instance = null;
-        WorldGenerator.instance = null;
     }
 }

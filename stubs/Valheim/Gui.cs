@@ -32,9 +32,12 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    // A container shown here is in use until the window closes.
     public void Show(Container container, int activeGroup = 1)
     {
+        if (m_currentContainer != null && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
+        container?.SetInUse(true);
         m_visible = true;
     }
 
@@ -42,11 +45,10 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (!m_visible) return;
         m_visible = false;
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         Menu.s_uiClosedFrame = Time.frameCount;
     }
-
-    public bool IsContainerOpen() => m_visible && m_currentContainer != null;
 
     public void Update()
     {

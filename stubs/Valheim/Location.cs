@@ -25,13 +25,4 @@ public partial class Location : MonoBehaviour
         }
         return false;
     }
-
-    public static Location GetLocation(Vector3 point)
-    {
-        foreach (Location location in s_allLocations)
-        {
-            if (location != null && location.IsInside(point, 0f)) return location;
-        }
-        return null;
-    }
 }

@@ -458,6 +458,6 @@ public partial class PlayerController : MonoBehaviour
 
     public bool TakeInput()
     {
-        return !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen();
+        return !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && (TextViewer.instance == null || !TextViewer.instance.IsVisible());
     }
 }

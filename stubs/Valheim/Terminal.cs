@@ -143,6 +143,4 @@ public partial class Console : Terminal
     {
         if (instance == this) instance = null;
     }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }

@@ -27,8 +27,6 @@ public partial class Heightmap : MonoBehaviour
         height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(worldPos.x, worldPos.z) : 0f;
         return WorldGenerator.instance != null;
     }
-
-    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
 }
 
 // A part of the world that holds one biome.

@@ -59,7 +59,6 @@ public partial class ZDO
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
 
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
@@ -101,11 +100,6 @@ public partial class ZDO
         m_byteArrays[hash] = bytes;
         IncreaseDataRevision();
     }
-    public void Set(string name, ZDOID id)
-    {
-        Set(name + "_u", id.UserID);
-        Set(name + "_i", (long)id.ID);
-    }
 
     private static T Get<T>(Dictionary<int, T> map, int hash, T defaultValue) => map.TryGetValue(hash, out T v) ? v : defaultValue;
 
@@ -125,11 +119,6 @@ public partial class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
-    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
-
-    public void RemoveInt(int hash) { if (m_ints.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveFloat(int hash) { if (m_floats.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveLong(int hash) { if (m_longs.Remove(hash)) IncreaseDataRevision(); }
 
     // Stand-in: a copy for the world's save (the game writes ZDOs to the world's file and reads them back as new ones).
     public ZDO Clone()

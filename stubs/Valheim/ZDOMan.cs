@@ -59,12 +59,4 @@ public partial class ZDOMan
         index = end;
         return index >= m_objects.Count;
     }
-
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        var list = new List<ZDO>();
-        int index = 0;
-        while (!GetAllZDOsWithPrefabIterative(prefab, list, ref index)) { }
-        return list;
-    }
 }

@@ -50,9 +50,15 @@ public partial class ZNet : MonoBehaviour
         instance = this;
     }
 
+    // The network goes down with its world: the objects' table, the calls and the world generator too.
     public void OnDestroy()
     {
-        if (instance == this) instance = null;
+        if (instance != this) return;
+        instance = null;
+        m_world = null;
+        ZDOMan.instance = null;
+        ZRoutedRpc.instance = null;
+        WorldGenerator.instance = null;
     }
 
     public void Update()
@@ -80,10 +86,8 @@ public partial class ZNet : MonoBehaviour
     public bool IsServer() => true;
     public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime((long)(m_netTime * 10000000.0));
     public string GetWorldName() => m_world != null ? m_world.m_name : null;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public Vector3 GetReferencePosition() => m_referencePosition;
 }

@@ -61,7 +61,6 @@ public partial class ZNetView : MonoBehaviour
     }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
     public void ResetZDO() => m_zdo = null;
-    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
 
     // Gone from the world: its ZDO and its object.
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
