@@ -25,6 +25,7 @@ public class TerrainRulesTests
     [Fact]
     public void GatesStandOnTheirRidges()
     {
+        IsleLayout.EnsureTargets();
         foreach (bool ember in new[] { true, false })
         {
             IsleTerrain.GatePos(ember, out double x, out double z, out double yaw);
@@ -57,6 +58,7 @@ public class TerrainRulesTests
     [Fact]
     public void MigrateKeepsMakesAndRemoves()
     {
+        IsleLayout.EnsureTargets();
         IsleSite gate = IsleLayout.Get("ember_gate");
         var plan = new List<PlanItem>
         {

@@ -74,8 +74,6 @@ public partial class BaseAI : MonoBehaviour
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, alert);
     }
 
-    public bool HuntPlayer() => m_huntPlayer;
-
     public void SetHuntPlayer(bool hunt)
     {
         m_huntPlayer = hunt;

@@ -60,7 +60,7 @@ public partial class Character : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         float dt = Time.deltaTime;
         m_seman.Update(dt);
-        if (m_moveDir.sqrMagnitude > 0f && !IsDead()) Move(dt);
+        if (m_moveDir.sqrMagnitude > 0f && !IsDead() && !IsPlayer()) Move(dt);
         CheckDeath();
     }
 
@@ -76,13 +76,9 @@ public partial class Character : MonoBehaviour
 
     public virtual bool IsPlayer() => false;
 
-    public bool IsBoss() => m_boss;
-
     public Faction GetFaction() => m_faction;
 
     public string GetGroup() => m_group;
-
-    public BaseAI GetBaseAI() => m_baseAI;
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 

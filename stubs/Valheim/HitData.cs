@@ -39,8 +39,6 @@ public partial class HitData
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
-    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
-
     public bool HaveAttacker() => !m_attacker.IsNone();
 
     public void SetAttacker(Character attacker)
@@ -56,5 +54,4 @@ public partial class HitData
         return go != null ? go.GetComponent<Character>() : null;
     }
 
-    public HitData Clone() => (HitData)MemberwiseClone();
 }

@@ -6,7 +6,6 @@ using UnityEngine;
 public partial class Humanoid : Character
 {
     public ItemDrop m_unarmedWeapon;
-    public GameObject[] m_defaultItems = new GameObject[0];
     public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem;
     public VisEquipment m_visEquipment;
@@ -18,21 +17,6 @@ public partial class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
         m_visEquipment = GetComponent<VisEquipment>();
         base.Awake();
-    }
-
-    public virtual void Start()
-    {
-        if (!IsPlayer() && m_nview != null && m_nview.IsValid() && m_inventory.NrOfItems() == 0) GiveDefaultItems();
-    }
-
-    public void GiveDefaultItems()
-    {
-        foreach (GameObject prefab in m_defaultItems)
-        {
-            if (prefab == null || !m_inventory.AddItem(prefab, 1)) continue;
-            ItemDrop.ItemData item = m_inventory.GetAllItems()[m_inventory.NrOfItems() - 1];
-            if (item.IsEquipable()) EquipItem(item, false);
-        }
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -108,15 +92,6 @@ public partial class Humanoid : Character
         foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
             if (item != null) sum += item.m_shared.m_heatResistanceModifier;
         return sum;
-    }
-
-    // A use of an item from the inventory: wear it, or take it off.
-    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
-    {
-        if (item == null || !item.IsEquipable()) return false;
-        if (IsItemEquiped(item)) UnequipItem(item);
-        else EquipItem(item);
-        return true;
     }
 
     // Picks an item off the ground into the inventory.

@@ -20,17 +20,11 @@ public partial class Inventory
         m_height = h;
     }
 
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public int NrOfItems() => m_inventory.Count;
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public void Changed() => m_onChanged?.Invoke();
 
@@ -76,22 +70,6 @@ public partial class Inventory
         return AddItem(item);
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
-        item.m_pickedUp = pickedUp;
-        return AddItem(item) ? item : null;
-    }
-
     // Fills the stacks of the same item first, then free slots; false (nothing added) if it doesn't all fit.
     public bool AddItem(ItemDrop.ItemData item)
     {
@@ -133,13 +111,6 @@ public partial class Inventory
         return null;
     }
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if ((isPrefabName ? item.m_dropPrefab != null && item.m_dropPrefab.name == name : item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) return item;
-        return null;
-    }
-
     // Items are counted by their shared name, as the game does.
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
@@ -150,8 +121,6 @@ public partial class Inventory
     }
 
     public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
-
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
@@ -181,12 +150,6 @@ public partial class Inventory
         if (item.m_stack <= 0) m_inventory.Remove(item);
         Changed();
         return true;
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
     }
 
     // Moves everything another inventory holds into this one.

@@ -38,10 +38,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             }
         }
 
-        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.Torch;
-
-        public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
     }
 

@@ -22,7 +22,6 @@ public partial class ObjectDB : MonoBehaviour
         foreach (StatusEffect se in GamePrefabs.StatusEffects)
             if (!m_StatusEffects.Contains(se)) m_StatusEffects.Add(se);
         UpdateRegisters();
-        if (Tutorial.instance == null) gameObject.AddComponent<Tutorial>();
     }
 
     public void OnDestroy()
@@ -51,13 +50,6 @@ public partial class ObjectDB : MonoBehaviour
     {
         foreach (StatusEffect se in m_StatusEffects)
             if (se != null && se.NameHash() == nameHash) return se;
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-            if (recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
         return null;
     }
 }

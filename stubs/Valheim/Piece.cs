@@ -77,8 +77,6 @@ public partial class Piece : StaticTarget
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
-    public bool IsCreator() => Game.instance != null && GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
-
     // What the piece cost, back on the ground where it stood.
     public void DropResources()
     {
@@ -87,12 +85,6 @@ public partial class Piece : StaticTarget
             if (req.m_resItem == null || !req.m_recover || req.m_amount <= 0) continue;
             ItemDrop.DropItem(req.m_resItem.m_itemData, req.m_amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         }
-    }
-
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        foreach (Piece piece in s_allPieces)
-            if (Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
 }
 
@@ -123,8 +115,6 @@ public partial class PieceTable : MonoBehaviour
     }
 
     public Piece GetSelectedPiece() => m_selected;
-
-    public List<Piece> GetPiecesInSelectedCategory() => m_availablePieces;
 }
 
 public partial class CraftingStation : MonoBehaviour

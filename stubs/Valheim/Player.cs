@@ -126,7 +126,8 @@ public partial class Player : Humanoid
     // Whether the player's keys act: not while dead, teleporting, or a window has the keys.
     public bool TakeInput()
     {
-        bool free = !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && (TextViewer.instance == null || !TextViewer.instance.IsVisible());
+        bool free = !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && (TextViewer.instance == null || !TextViewer.instance.IsVisible())
+            && (Console.instance == null || !Console.instance.m_visible);
         return !IsDead() && !IsTeleporting() && free;
     }
 
@@ -438,7 +439,7 @@ public partial class PlayerController : MonoBehaviour
         m_character = GetComponent<Player>();
     }
 
-    // The keys move the local player (W, A, S, D), unless the game takes them.
+    // The keys move the local player (W, A, S, D), unless the menu or the console has them.
     public void Update()
     {
         if (m_character == null || m_character != Player.m_localPlayer) return;
@@ -454,10 +455,11 @@ public partial class PlayerController : MonoBehaviour
         if (Input.GetKey(KeyCode.A)) dir -= m_character.transform.right;
         dir.y = 0f;
         m_character.m_moveDir = dir.sqrMagnitude > 0f ? dir.normalized : Vector3.zero;
+        if (dir.sqrMagnitude > 0f && !m_character.IsDead() && !m_character.IsTeleporting()) m_character.Move(Time.deltaTime);
     }
 
     public bool TakeInput()
     {
-        return !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && (TextViewer.instance == null || !TextViewer.instance.IsVisible());
+        return !Menu.IsVisible() && (Console.instance == null || !Console.instance.m_visible);
     }
 }

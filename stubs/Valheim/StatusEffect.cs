@@ -5,7 +5,6 @@ using UnityEngine;
 public partial class StatusEffect : ScriptableObject
 {
     public new string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
@@ -43,8 +42,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 
     public virtual void ResetTime() { m_time = 0f; }
-
-    public float GetRemaningTime() => m_ttl - m_time;
 
     public virtual void Stop()
     {
@@ -158,8 +155,6 @@ public partial class SEMan
         return null;
     }
 
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         StatusEffect se = GetStatusEffect(nameHash);
@@ -175,8 +170,6 @@ public partial class SEMan
             if (!quiet) se.Stop();
         m_statusEffects.Clear();
     }
-
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     // Each frame on the owner: effects tick, and those done stop.
     public void Update(float dt)

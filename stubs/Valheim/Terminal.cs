@@ -99,7 +99,6 @@ public partial class Terminal : MonoBehaviour
         {
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
-            if (m_cheat) args.Context.AddString("WARNING: using any dev commands is not recommended and is done at your own risk.");
         });
     }
 

@@ -1,5 +1,4 @@
 // Stand-in for Valheim's ZNet and World (not the game's code): written from RavenIsle's calls.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,8 +7,6 @@ public partial class World
 {
     public string m_name = "";
     public long m_uid;
-    public string m_seedName = "";
-    public int m_seed;
 
     public List<ZDO> m_savedZDOs;
     public List<string> m_savedKeys;
@@ -20,8 +17,6 @@ public partial class World
     {
         m_name = name;
         m_uid = uid;
-        m_seedName = name;
-        m_seed = name.GetStableHashCode();
     }
 }
 

@@ -9,14 +9,9 @@ public partial class ZoneSystem : MonoBehaviour
     [Serializable]
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName;
         public GameObject m_prefab;
         public int m_hash;
-        public Heightmap.Biome m_biome;
-        public int m_quantity = 1;
-        public bool m_iconAlways;
-        public bool m_iconPlaced;
         public float m_exteriorRadius = 20f;
         public float m_interiorRadius;
         public bool m_noBuild = true;
@@ -83,7 +78,7 @@ public partial class ZoneSystem : MonoBehaviour
             for (int i = 0; i < chests.Length; i++) chests[i] = row.chest;
             m_locations.Add(new ZoneLocation
             {
-                m_prefabName = row.name, m_prefab = prefab, m_hash = row.name.GetStableHashCode(), m_iconAlways = row.name == "StartTemple",
+                m_prefabName = row.name, m_prefab = prefab, m_hash = row.name.GetStableHashCode(),
                 m_exteriorRadius = row.radius, m_interiorRadius = row.dungeon ? row.radius : 0f, m_noBuild = row.noBuild, m_chests = chests, m_dungeon = row.dungeon,
             });
         }
