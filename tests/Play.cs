@@ -42,7 +42,7 @@ public static class Play
     public static string ConfigPath => Path.Combine(Root, "BepInEx", "config", RavenIslePlugin.Guid + ".cfg");
     public static string Log => File.ReadAllText(Path.Combine(Root, "BepInEx", "LogOutput.log"));
 
-    // A new world, with the local player at its start.
+    // A new world, with a new character at its start.
     public static Player World()
     {
         Load();
@@ -50,6 +50,7 @@ public static class Play
         Run(0.2f);
         Shown.Lines.Clear();
         Terminal.m_cheat = false;
+        if (Game.s_menu != null) Game.s_profile = new PlayerProfile();
         Game.StartWorld("World" + s_uid, s_uid++);
         Run(1f);
         return Player.m_localPlayer;
