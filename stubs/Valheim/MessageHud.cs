@@ -38,7 +38,7 @@ public partial class MessageHud : MonoBehaviour
     }
 }
 
-// Texts on the screen (rune stones, the intro, the raven's pages), until closed with Esc.
+// Texts on the screen (rune stones, the intro, the raven's pages), until closed with Esc or, auto-hiding, walked 3 m away from.
 public partial class TextViewer : MonoBehaviour
 {
     public enum Style
@@ -54,6 +54,7 @@ public partial class TextViewer : MonoBehaviour
     public string m_topic;
     public string m_text;
     public bool m_autoHide;
+    public Vector3 m_openPlayerPos;
 
     public void Awake() => instance = this;
 
@@ -68,6 +69,7 @@ public partial class TextViewer : MonoBehaviour
         m_topic = Localization.instance.Localize(topic);
         m_text = Localization.instance.Localize(text);
         m_autoHide = autoHide;
+        if (Player.m_localPlayer != null) m_openPlayerPos = Player.m_localPlayer.transform.position;
         m_visible = true;
         Shown.Add("[text] " + m_topic + ": " + m_text);
     }
@@ -84,5 +86,6 @@ public partial class TextViewer : MonoBehaviour
     public void Update()
     {
         if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
+        if (m_visible && m_autoHide && Player.m_localPlayer != null && Vector3.Distance(Player.m_localPlayer.transform.position, m_openPlayerPos) > 3f) Hide();
     }
 }

@@ -43,8 +43,8 @@ public partial class BiomeSector
 }
 
 // A plain world: a round continent, Meadows in the middle, then Black Forest with swamps, then
-// Plains and Mistlands, mountains where the land rises high, the Ashlands far south and the Deep
-// North far north, ocean around it, and the world's edge at 10,500 m.
+// Plains and Mistlands, mountains where the land rises high; ocean around it, with the lands of the
+// Ashlands far south and the Deep North far north; the world's edge at 10,500 m.
 public partial class WorldGenerator
 {
     public const float WorldEdge = 10500f;
@@ -89,6 +89,7 @@ public partial class WorldGenerator
     {
         float r = Mathf.Sqrt(wx * wx + wy * wy);
         float inland = CoastRadius(wx, wy) - r;
+        if (IsAshlands(wx, wy) || IsDeepnorth(wx, wy)) inland = Mathf.Max(inland, Mathf.Min(Mathf.Abs(wy) - 7000f, WorldEdge - 300f - r));
         if (inland < 0f) return Mathf.Max(WaterLevel - 4f + inland / 25f, r > WorldEdge ? -100f : -60f);
         float h = WaterLevel + 3f + Mathf.Min(inland / 40f, 6f) + 8f * (Noise(wx / 400f, wy / 400f, 3) + 1f);
         float peaks = Noise(wx / 900f + 50f, wy / 900f - 50f, 2);
