@@ -49,7 +49,7 @@ namespace BepInEx.Bootstrap
             foreach (Type t in types)
             {
                 var meta = t.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = assembly.Location, TypeName = t.FullName };
+                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
             }
             foreach (Type t in types)
             {

@@ -29,27 +29,17 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public abstract partial class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -58,7 +48,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("maxValue has to be larger than minValue");
@@ -72,8 +62,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() => "# Acceptable value range: From "
             + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
@@ -118,29 +106,19 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed partial class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-    }
+    public sealed partial class SettingChangedEventArgs : EventArgs { }
 
     public abstract partial class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
+        protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
             ConfigFile = configFile;
-            Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = configDescription ?? ConfigDescription.Empty;
@@ -179,8 +157,8 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
-            : base(configFile, definition, typeof(T), defaultValue, configDescription)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription configDescription)
+            : base(configFile, typeof(T), defaultValue, configDescription)
         {
             m_value = ClampValue(defaultValue);
         }
@@ -215,9 +193,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -226,11 +201,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public ConfigEntryBase this[string section, string key] => m_entries[new ConfigDefinition(section, key)];
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
             => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
@@ -243,7 +213,7 @@ namespace BepInEx.Configuration
                 if (old is ConfigEntry<T> same) return same;
                 throw new ArgumentException("The setting " + configDefinition + " is already bound with type " + old.SettingType.Name);
             }
-            var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             m_entries[configDefinition] = entry;
             if (m_orphans.TryGetValue(configDefinition, out string saved))
             {
@@ -307,9 +277,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
             if (SaveOnConfigSet) Save();
-            var args = new SettingChangedEventArgs(changed);
-            SettingChanged?.Invoke(sender, args);
-            changed.RaiseChanged(sender, args);
+            changed.RaiseChanged(sender, new SettingChangedEventArgs());
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for BepInEx's plugin types (not BepInEx's code): written from RavenIsle's calls.
 using System;
 using System.IO;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
@@ -28,26 +27,15 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
 
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
@@ -57,22 +45,19 @@ namespace BepInEx
         public static string GameRootPath { get; internal set; }
         public static string BepInExRootPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
-        public static string PluginPath { get; internal set; }
 
         internal static void SetRoot(string root)
         {
             GameRootPath = Path.GetFullPath(root);
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
             Directory.CreateDirectory(ConfigPath);
         }
     }
 
-    // A plugin gets its metadata, log source and config file when the chainloader adds it.
+    // A plugin gets its log source and config file (named from its metadata) when the chainloader adds it.
     public abstract partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info { get; }
         protected internal ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
@@ -80,10 +65,6 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info))
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, TypeName = GetType().FullName };
-            info.Instance = this;
-            Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "BepInEx/config", meta.GUID + ".cfg"), false, meta);
         }

@@ -13,7 +13,6 @@ namespace Jotunn.Configs
     {
         public string Item { get; set; }
         public int Amount { get; set; } = 1;
-        public int AmountPerLevel { get; set; }
         public bool Recover { get; set; }
     }
 
@@ -53,30 +52,18 @@ namespace Jotunn.Configs
     public static partial class PieceTables
     {
         public const string Hammer = "_HammerPieceTable";
-        public const string Cultivator = "_CultivatorPieceTable";
-        public const string Hoe = "_HoePieceTable";
     }
 
     public static partial class PieceCategories
     {
         public const string Misc = "Misc";
-        public const string Crafting = "Crafting";
-        public const string BuildingWorkbench = "BuildingWorkbench";
-        public const string BuildingStonecutter = "BuildingStonecutter";
         public const string Furniture = "Furniture";
-        public const string All = "All";
     }
 
     public static partial class CraftingStations
     {
-        public const string None = "";
         public const string Workbench = "piece_workbench";
-        public const string Forge = "forge";
         public const string Stonecutter = "piece_stonecutter";
-        public const string Cauldron = "piece_cauldron";
-        public const string ArtisanTable = "piece_artisanstation";
-        public const string BlackForge = "blackforge";
-        public const string GaldrTable = "piece_magetable";
     }
 
     // What a config manager shows for a setting; IsAdminOnly: only the server's admin may change it.

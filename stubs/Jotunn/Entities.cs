@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Jotunn.Entities
 {
-    // A copy of a game item under its own name, with the config's name and description.
+    // A copy of a game item under its own name, with the config's name.
     public partial class CustomItem
     {
         public GameObject ItemPrefab { get; }
@@ -21,7 +21,6 @@ namespace Jotunn.Entities
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             var shared = ItemDrop.m_itemData.m_shared;
             if (itemConfig?.Name != null) shared.m_name = itemConfig.Name;
-            if (itemConfig?.Description != null) shared.m_description = itemConfig.Description;
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
         }
     }
@@ -36,7 +35,7 @@ namespace Jotunn.Entities
         }
     }
 
-    // A piece prefab with the config's name, description, category, station and resources, for a piece table.
+    // A piece prefab with the config's name, category, station and resources, for a piece table.
     public partial class CustomPiece
     {
         public GameObject PiecePrefab { get; }
@@ -49,7 +48,6 @@ namespace Jotunn.Entities
             Piece = prefab.GetComponent<Piece>() ?? prefab.AddComponent<Piece>();
             PieceTable = pieceConfig.PieceTable;
             if (pieceConfig.Name != null) Piece.m_name = pieceConfig.Name;
-            if (pieceConfig.Description != null) Piece.m_description = pieceConfig.Description;
             if (pieceConfig.Category != null && Enum.TryParse(pieceConfig.Category, out Piece.PieceCategory category))
                 Piece.m_category = category;
             if (!string.IsNullOrEmpty(pieceConfig.CraftingStation))
@@ -58,7 +56,6 @@ namespace Jotunn.Entities
             {
                 m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
                 m_amount = r.Amount,
-                m_amountPerLevel = r.AmountPerLevel,
                 m_recover = r.Recover
             }).ToArray();
         }

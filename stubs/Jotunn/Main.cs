@@ -9,7 +9,6 @@ namespace Jotunn
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
-        public const string Version = "2.24.0";
 
         internal static readonly ManualLogSource Log = Logger.CreateLogSource(ModName);
         private static Harmony s_harmony;

@@ -107,8 +107,6 @@ namespace Jotunn.Managers
     {
         public static PieceManager Instance { get; private set; } = new PieceManager();
 
-        internal readonly List<CustomPiece> Pieces = new List<CustomPiece>();
-
         internal static void Reset() => Instance = new PieceManager();
 
         public bool AddPiece(CustomPiece customPiece)
@@ -120,7 +118,6 @@ namespace Jotunn.Managers
                 Main.Log.LogError("Piece " + customPiece.PiecePrefab.name + ": no piece table " + customPiece.PieceTable);
                 return false;
             }
-            Pieces.Add(customPiece);
             if (!table.m_pieces.Contains(customPiece.PiecePrefab)) table.m_pieces.Add(customPiece.PiecePrefab);
             PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
             return true;

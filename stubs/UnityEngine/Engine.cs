@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (not Unity's code): written from RavenIsle's calls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -12,7 +11,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_objects = new List<GameObject>();
         private static readonly List<Timer> s_timers = new List<Timer>();
         private static readonly List<(Object obj, float due)> s_destroys = new List<(Object, float)>();
-        private static readonly List<Coroutine> s_routines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         private static bool s_inStep;
 
@@ -25,10 +23,8 @@ namespace UnityEngine
             public bool dead;
         }
 
-        public static bool InStep => s_inStep;
-
-        // One frame: Time advances by dt; pending Starts, FixedUpdate, Update, Invoke timers, coroutines,
-        // LateUpdate, OnGUI, then the Destroys of this step and the delayed ones that are due.
+        // One frame: Time advances by dt; pending Starts, Update, Invoke timers, LateUpdate, OnGUI,
+        // then the Destroys of this step and the delayed ones that are due.
         public static void Step(float dt)
         {
             if (s_inStep) return;
@@ -44,10 +40,8 @@ namespace UnityEngine
                     mb.m_started = true;
                     CallMagic(mb, "Start");
                 }
-                Pass("FixedUpdate");
                 Pass("Update");
                 RunTimers();
-                RunRoutines();
                 Pass("LateUpdate");
                 Pass("OnGUI");
             }
@@ -59,7 +53,6 @@ namespace UnityEngine
             s_destroys.RemoveAll(d => d.due <= Time.time);
             foreach (var d in due) DestroyNow(d.obj);
             Input.EndStep();
-            GUI.EndStep();
             s_objects.RemoveAll(g => g.m_destroyed);
         }
 
@@ -72,7 +65,6 @@ namespace UnityEngine
             s_objects.RemoveAll(g => g.m_destroyed);
             s_timers.Clear();
             s_destroys.Clear();
-            s_routines.Clear();
             Time.Reset();
             Input.Reset();
             GUI.Reset();
@@ -173,8 +165,7 @@ namespace UnityEngine
             if (m == null) return;
             try
             {
-                object r = m.Invoke(target, null);
-                if (r is IEnumerator e && target is MonoBehaviour mb) StartRoutine(mb, e);
+                m.Invoke(target, null);
             }
             catch (TargetInvocationException e)
             {
@@ -212,8 +203,6 @@ namespace UnityEngine
             s_timers.RemoveAll(t => t.dead);
         }
 
-        internal static bool HasTimer(MonoBehaviour target, string method) => s_timers.Exists(t => !t.dead && t.target == (object)target && (method == null || t.method == method));
-
         private static void RunTimers()
         {
             foreach (Timer t in s_timers.ToArray())
@@ -228,57 +217,6 @@ namespace UnityEngine
                 else Call(t.target, m);
             }
             s_timers.RemoveAll(t => t.dead);
-        }
-
-        internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            var co = new Coroutine { m_owner = owner };
-            co.m_stack.Push(routine);
-            Advance(co);
-            if (!co.m_done) s_routines.Add(co);
-            return co;
-        }
-
-        internal static void StopRoutines(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_routines)
-                if (co.m_owner == (object)owner && (routine == null || co.m_stack.Contains(routine))) co.m_done = true;
-        }
-
-        // Runs a coroutine until it waits: null waits a step, WaitForSeconds the step clock, a nested routine runs inside.
-        private static void Advance(Coroutine co)
-        {
-            while (!co.m_done)
-            {
-                if (co.m_ready != null && !co.m_ready()) return;
-                co.m_ready = null;
-                IEnumerator top = co.m_stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e, co.m_owner); co.m_done = true; return; }
-                if (!more)
-                {
-                    co.m_stack.Pop();
-                    co.m_done = co.m_stack.Count == 0;
-                    continue;
-                }
-                object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.m_stack.Push(nested); continue; }
-                if (y is WaitForSeconds w) { float until = Time.time + w.m_Seconds; co.m_ready = () => Time.time >= until; }
-                else if (y is Coroutine other) co.m_ready = () => other.m_done;
-                else if (y is CustomYieldInstruction cy) co.m_ready = () => !cy.keepWaiting;
-                else { int frame = Time.frameCount; co.m_ready = () => Time.frameCount > frame; }
-            }
-        }
-
-        private static void RunRoutines()
-        {
-            foreach (Coroutine co in s_routines.ToArray())
-            {
-                if (co.m_owner.m_destroyed || !co.m_owner.m_go.m_running) co.m_done = true;
-                Advance(co);
-            }
-            s_routines.RemoveAll(c => c.m_done);
         }
 
         internal static void Destroy(Object obj, float t)

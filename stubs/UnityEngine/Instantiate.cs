@@ -66,7 +66,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var dst = new GameObject(src.m_name, true) { layer = src.layer, tag = src.tag };
+            var dst = new GameObject(src.m_name, true) { layer = src.layer };
             dst.m_active = src.m_active;
             map[src] = dst;
             map[src.m_transform] = dst.m_transform;

@@ -6,7 +6,6 @@ public partial class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     public float m_hearRange = 20f;
     public Vector3 m_spawnPoint;
-    public bool m_alerted;
     public bool m_huntPlayer;
     public bool m_eventCreature;
     public Character m_character;
@@ -20,7 +19,6 @@ public partial class BaseAI : MonoBehaviour
         ZDO zdo = m_nview.GetZDO();
         if (m_nview.IsOwner() && zdo.GetVec3(ZDOVars.s_spawnPoint, Vector3.zero) == Vector3.zero) zdo.Set(ZDOVars.s_spawnPoint, transform.position);
         m_spawnPoint = zdo.GetVec3(ZDOVars.s_spawnPoint, transform.position);
-        m_alerted = zdo.GetBool(ZDOVars.s_alert, false);
         m_huntPlayer = zdo.GetBool(ZDOVars.s_huntPlayer, m_huntPlayer);
         m_eventCreature = zdo.GetBool(ZDOVars.s_eventCreature, m_eventCreature);
         m_nview.Register("Alert", RPC_Alert);
@@ -54,8 +52,6 @@ public partial class BaseAI : MonoBehaviour
         return false;
     }
 
-    public bool IsAlerted() => m_alerted;
-
     public void Alert()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -70,7 +66,6 @@ public partial class BaseAI : MonoBehaviour
 
     public void SetAlerted(bool alert)
     {
-        m_alerted = alert;
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, alert);
     }
 
@@ -85,7 +80,6 @@ public partial class BaseAI : MonoBehaviour
 
 public partial class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
     public bool m_enableHuntPlayer;
     public float m_maxChaseDistance;
     public Character m_targetCreature;

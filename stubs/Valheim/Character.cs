@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, Undead, Demon, MountainMonsters, Boss, Dverger }
 
     public static readonly List<Character> s_characters = new List<Character>();
 
@@ -31,7 +31,6 @@ public partial class Character : MonoBehaviour
     public Vector3 m_moveDir;
     public Action m_onDeath;
     public Action<int> m_onLevelSet;
-    public Action<float, Character> m_onDamaged;
 
     public virtual void Awake()
     {
@@ -88,12 +87,6 @@ public partial class Character : MonoBehaviour
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_tamed = m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed);
         return m_tamed;
-    }
-
-    public void SetTamed(bool tamed)
-    {
-        m_tamed = tamed;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
     }
 
     public virtual bool IsDebugFlying() => m_debugFly;
@@ -203,7 +196,6 @@ public partial class Character : MonoBehaviour
         if (health <= 0f && InGodMode()) health = 1f;
         SetHealth(health);
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
-        m_onDamaged?.Invoke(damage, hit.GetAttacker());
         CheckDeath();
     }
 

@@ -14,7 +14,6 @@ public partial class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -75,9 +74,6 @@ public partial class LevelEffects : MonoBehaviour
     public partial class LevelSetup
     {
         public float m_scale = 1f;
-        public float m_hue;
-        public float m_saturation;
-        public float m_value;
         public GameObject m_enableObject;
     }
 

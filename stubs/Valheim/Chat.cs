@@ -5,7 +5,6 @@ using UnityEngine;
 public partial class Chat : Terminal
 {
     public static Chat instance;
-    public GameObject m_lastTalker;
     public string m_lastNpcText;
 
     public override void Awake() => instance = this;
@@ -17,7 +16,6 @@ public partial class Chat : Terminal
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
-        m_lastTalker = talker;
         m_lastNpcText = Localization.instance.Localize(text);
         string name = !string.IsNullOrEmpty(topic) ? Localization.instance.Localize(topic) : talker != null ? Utils.GetPrefabName(talker) : "";
         Shown.Add("[chat] " + name + ": " + m_lastNpcText);

@@ -92,11 +92,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public string GetHoverName() => m_name;
-
-    public string GetHoverText() => Localization.instance.Localize(m_name + (m_inventory != null && m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "")
-        + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
-
     // A use asks the owner to open it; the owner answers, and the chest opens in the inventory window.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -106,8 +101,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_nview.InvokeRPC("RequestOpen", playerID);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public void RPC_RequestOpen(long uid, long playerID)
     {

@@ -60,8 +60,6 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     // Closed (0) opens away from the user (1 or -1); open closes.
     public void RPC_UseDoor(long uid, bool forward)
     {

@@ -12,15 +12,11 @@ public partial class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_randomRotation;
         public bool m_scale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() => m_effectPrefabs != null && m_effectPrefabs.Length > 0;
 
     // Each enabled effect (of the variant) made at the point, attached to the parent where it says so.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
@@ -82,19 +78,14 @@ public partial class StaticTarget : MonoBehaviour
     public bool m_randomTarget = true;
 }
 
-public partial interface Hoverable
-{
-    string GetHoverText();
-    string GetHoverName();
-}
+public partial interface Hoverable { }
 
 public partial interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
-public enum PlayerStatType { Deaths, Builds, Crafts, EnemyKills, EnemyHits, PlayerHits, Jumps, ItemsPickedUp, DoorsOpened, SetGuardianPower, GuardianPowerActivated, Cheats }
+public enum PlayerStatType { Deaths, Builds, EnemyKills, SetGuardianPower }
 
 public partial class Tutorial : MonoBehaviour
 {

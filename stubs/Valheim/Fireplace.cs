@@ -3,7 +3,6 @@ using UnityEngine;
 
 public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
-    public new string m_name = "Fire";
     public float m_startFuel = 3f;
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
@@ -47,11 +46,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
         if (m_enabledObject != null) m_enabledObject.SetActive(IsBurning());
     }
 
-    public string GetHoverName() => m_name;
-
-    public string GetHoverText() => Localization.instance.Localize(m_name + " ( $piece_fire_fuel " + Mathf.Ceil(GetFuel()) + "/" + (int)m_maxFuel + " )"
-        + (m_infiniteFuel ? "" : "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use " + (m_fuelItem != null ? m_fuelItem.m_itemData.m_shared.m_name : "")));
-
     // A use feeds one fuel item from the user's inventory.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -72,12 +66,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
         inventory.RemoveItem(fuelName, 1);
         m_nview.InvokeRPC("RPC_AddFuel");
         return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (m_fuelItem == null || item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name) return false;
-        return Interact(user, false, false);
     }
 
     public void RPC_AddFuel(long sender)
@@ -109,10 +97,6 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         return profile != null && profile.HaveCustomSpawnPoint() && Vector3.Distance(GetSpawnPoint(), profile.GetCustomSpawnPoint()) < 1f;
     }
 
-    public string GetHoverName() => "$piece_bed";
-
-    public string GetHoverText() => Localization.instance.Localize("$piece_bed\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsCurrent() ? "$piece_bed_sleep" : "$piece_bed_setspawn"));
-
     // A use claims the bed and makes it the player's spawn point.
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
@@ -131,15 +115,11 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
         human.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 // The game's own portal: the isle's portals take its look and replace it.
 public partial class TeleportWorld : MonoBehaviour
 {
-    public float m_activationRange = 5f;
-    public float m_exitDistance = 1f;
     public Transform m_proximityRoot;
     public MeshRenderer m_model;
     public EffectList m_connected = new EffectList();

@@ -72,7 +72,6 @@ public partial class Game : MonoBehaviour
         if (!m_respawnAfterDeath && m_playerProfile.HaveLogoutPoint())
         {
             point = m_playerProfile.GetLogoutPoint();
-            ZNet.instance.SetReferencePosition(point);
             if (!ZNetScene.instance.IsAreaReady(point)) return false;
             m_playerProfile.ClearLogoutPoint();
             usedLogoutPoint = true;
@@ -81,13 +80,11 @@ public partial class Game : MonoBehaviour
         if (m_playerProfile.HaveCustomSpawnPoint())
         {
             point = m_playerProfile.GetCustomSpawnPoint();
-            ZNet.instance.SetReferencePosition(point);
             return ZNetScene.instance.IsAreaReady(point);
         }
         if (ZoneSystem.instance.GetLocationIcon(m_StartLocation, out point))
         {
             point += Vector3.up * 2f;
-            ZNet.instance.SetReferencePosition(point);
             return ZNetScene.instance.IsAreaReady(point);
         }
         point = Vector3.zero;

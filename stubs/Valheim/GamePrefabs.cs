@@ -88,7 +88,6 @@ public static partial class GamePrefabs
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = Word("$item_" + name.ToLowerInvariant(), name);
-        shared.m_description = shared.m_name + "_description";
         shared.m_itemType = type;
         shared.m_maxStackSize = stack;
         shared.m_value = value;
@@ -145,7 +144,6 @@ public static partial class GamePrefabs
         GameObject go = Get(name) ?? Make(name);
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = Word("$piece_" + name.ToLowerInvariant(), name.Replace("piece_", "").Replace("Piece_", ""));
-        piece.m_description = piece.m_name + "_description";
         piece.m_icon = new Sprite();
         piece.m_category = category;
         piece.m_placeEffect = Fx("vfx_Place_wood");
@@ -343,7 +341,7 @@ public static partial class GamePrefabs
         p.m_tombstone = Get("Player_tombstone");
         p.m_unarmedWeapon = Get("PlayerUnarmed").GetComponent<ItemDrop>();
         p.m_spawnEffects = Fx("vfx_spawn");
-        go.AddComponent<VisEquipment>().m_isPlayer = true;
+        go.AddComponent<VisEquipment>();
         go.AddComponent<PlayerController>();
     }
 }

@@ -93,7 +93,6 @@ public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_distance = 4f;
-    public bool m_mouseCapture;
 
     public void Awake() => instance = this;
 
@@ -117,7 +116,6 @@ public partial class GameCamera : MonoBehaviour
     {
         bool free = InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen() || (TextViewer.instance != null && TextViewer.instance.IsVisible())
             || (Console.instance != null && Console.instance.m_visible);
-        m_mouseCapture = !free;
         Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         Cursor.visible = free;
     }

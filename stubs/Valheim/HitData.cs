@@ -5,9 +5,9 @@ using UnityEngine;
 [Serializable]
 public partial class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Burning, Freezing, Poisoned, EdgeOfWorld, Turret }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+    public enum DamageModifier { Normal }
 
     [Serializable]
     public struct DamageTypes
@@ -25,15 +25,7 @@ public partial class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
-    public bool m_dodgeable;
-    public bool m_blockable;
-    public bool m_ranged;
     public bool m_ignorePVP;
-    public int m_toolTier;
     public HitType m_hitType;
     public ZDOID m_attacker = ZDOID.None;
 

@@ -23,9 +23,6 @@ public partial class Humanoid : Character
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem
-        || item == m_helmetItem || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem);
-
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable()) return false;
@@ -100,7 +97,6 @@ public partial class Humanoid : Character
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || IsDead() || !m_inventory.CanAddItem(drop.m_itemData)) return false;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_pickedUp = true;
         if (item.m_dropPrefab == null) item.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go)) : null;
         if (!m_inventory.AddItem(item)) return false;
         ZNetView nview = go.GetComponent<ZNetView>();
@@ -116,7 +112,6 @@ public partial class Humanoid : Character
         if (weapon == null || IsDead()) return false;
         m_currentAttack = weapon.m_shared.m_attack.Clone();
         m_currentAttack.m_character = this;
-        m_currentAttack.m_weapon = weapon;
         if (target == null) return true;
         HitData hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.GetCenterPoint(), m_hitType = IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
         hit.m_damage.Modify(m_currentAttack.m_damageMultiplier * m_currentAttack.GetLevelDamageFactor());
@@ -131,7 +126,6 @@ public partial class Attack
 {
     public float m_damageMultiplier = 1f;
     public Humanoid m_character;
-    public ItemDrop.ItemData m_weapon;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
@@ -141,7 +135,6 @@ public partial class Attack
 
 public partial class VisEquipment : MonoBehaviour
 {
-    public bool m_isPlayer;
     public string m_shoulderItem = "";
     public int m_currentShoulderItemHash;
     public ZNetView m_nview;

@@ -5,8 +5,6 @@ using UnityEngine;
 
 public partial class Inventory
 {
-    public string m_name = "";
-    public Sprite m_bkg;
     public int m_width = 4;
     public int m_height = 4;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -14,8 +12,6 @@ public partial class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -50,12 +46,6 @@ public partial class Inventory
         if (stack <= 0) stack = item.m_stack;
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
         return FreeStackSpace(item.m_shared.m_name, item.m_quality) + GetEmptySlots() * max >= stack;
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
     // Adds an amount of an item prefab, all of it or nothing.
@@ -134,22 +124,6 @@ public partial class Inventory
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
         Changed();
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (!m_inventory.Contains(item)) return false;
-        item.m_stack -= Mathf.Min(amount, item.m_stack);
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
     }
 
     // Moves everything another inventory holds into this one.

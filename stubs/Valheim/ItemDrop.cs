@@ -1,6 +1,5 @@
 // Stand-in for Valheim's ItemDrop and its ItemData (not the game's code): written from RavenIsle's calls.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
@@ -9,23 +8,16 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public partial class ItemData
     {
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
-        public int m_worldLevel;
         public bool m_equipped;
-        public bool m_pickedUp;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public Vector2i m_gridPos;
-        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
 
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
-            copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
 
@@ -41,26 +33,21 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
     }
 
-    public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+    public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, Misc, Shoulder, Utility, Tool, Fish, AmmoNonEquipable, Trinket }
 
     [Serializable]
     public partial class SharedData
     {
         public string m_name = "";
-        public string m_description = "";
         public ItemType m_itemType = ItemType.Misc;
         public Sprite[] m_icons = new Sprite[0];
         public int m_maxStackSize = 1;
         public int m_maxQuality = 1;
-        public float m_weight = 1f;
         public int m_value;
         public bool m_teleportable = true;
-        public bool m_questItem;
-        public int m_variants;
         public PieceTable m_buildPieces;
         public StatusEffect m_equipStatusEffect;
         public float m_heatResistanceModifier;
-        public float m_movementModifier;
         public float m_maxAdrenaline;
         public StatusEffect m_fullAdrenalineSE;
         public HitData.DamageTypes m_damages;
@@ -68,7 +55,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
     public ZNetView m_nview;
 
     public virtual void Awake()
@@ -105,13 +91,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         Save();
     }
 
-    public string GetHoverText() => Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
-
-    public string GetHoverName() => m_itemData.m_stack > 1 ? m_itemData.m_shared.m_name + " x" + m_itemData.m_stack : m_itemData.m_shared.m_name;
-
     public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character.Pickup(gameObject);
-
-    public bool UseItem(Humanoid user, ItemData item) => false;
 
     // Drops an item into the world, as its prefab with the item's data.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -9,8 +9,6 @@ public partial class Location : MonoBehaviour
 
     public bool m_noBuild = true;
     public float m_exteriorRadius = 20f;
-    public bool m_hasInterior;
-    public float m_interiorRadius = 20f;
 
     public void Awake() => s_allLocations.Add(this);
     public void OnDestroy() => s_allLocations.Remove(this);

@@ -10,8 +10,6 @@ public partial class MessageHud : MonoBehaviour
     }
 
     public static MessageHud instance;
-    public string m_lastCenter;
-    public string m_lastTopLeft;
 
     public void Awake() => instance = this;
 
@@ -27,12 +25,10 @@ public partial class MessageHud : MonoBehaviour
         if (amount > 0) text += " x" + amount;
         if (type == MessageType.Center)
         {
-            m_lastCenter = text;
             Shown.Add("[centre] " + text);
         }
         else
         {
-            m_lastTopLeft = text;
             Shown.Add("[topleft] " + text);
         }
     }
@@ -44,13 +40,11 @@ public partial class TextViewer : MonoBehaviour
     public enum Style
     {
         Rune,
-        Intro,
         Raven
     }
 
     public static TextViewer instance;
     public bool m_visible;
-    public Style m_style;
     public string m_topic;
     public string m_text;
     public bool m_autoHide;
@@ -65,7 +59,6 @@ public partial class TextViewer : MonoBehaviour
 
     public void ShowText(Style style, string topic, string text, bool autoHide)
     {
-        m_style = style;
         m_topic = Localization.instance.Localize(topic);
         m_text = Localization.instance.Localize(text);
         m_autoHide = autoHide;

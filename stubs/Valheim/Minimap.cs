@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-public partial struct PlatformUserID
-{
-    public string m_userID;
-}
+public partial struct PlatformUserID { }
 
 // The map: its picture of the world (plain textures of pixels), the fog over what the player hasn't
 // explored, and the pins. The small map shows in the corner; the large map opens with M.
@@ -14,39 +11,22 @@ public partial class Minimap : MonoBehaviour
 {
     public enum MapMode
     {
-        None,
         Small,
         Large
     }
 
     public enum PinType
     {
-        Icon0,
-        Icon1,
-        Icon2,
         Icon3,
-        Death,
-        Bed,
-        Icon4,
-        Shout,
-        None,
-        Boss,
-        Player,
-        RandomEvent,
-        Ping,
-        EventArea
+        Death
     }
 
     public partial class PinData
     {
         public string m_name;
         public PinType m_type;
-        public Sprite m_icon;
         public Vector3 m_pos;
         public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -68,7 +48,6 @@ public partial class Minimap : MonoBehaviour
     public Texture2D m_heightTexture;
     public Texture2D m_fogTexture;
     public bool[] m_explored;
-    public bool[] m_exploredOthers;
     public List<PinData> m_pins = new List<PinData>();
 
     public void Awake()
@@ -88,7 +67,6 @@ public partial class Minimap : MonoBehaviour
         m_heightTexture = new Texture2D(n, n, TextureFormat.RFloat, false) { name = "_height" };
         m_fogTexture = new Texture2D(n, n, TextureFormat.RGBA32, false) { name = "_fog" };
         m_explored = new bool[n * n];
-        m_exploredOthers = new bool[n * n];
         m_fogTexture.SetPixels(Fill(Color.white));
         m_mapImageSmall.material = MapMaterial();
         m_mapImageLarge.material = MapMaterial();
@@ -237,12 +215,6 @@ public partial class Minimap : MonoBehaviour
         return true;
     }
 
-    public bool IsExplored(Vector3 worldPos)
-    {
-        WorldToPixel(worldPos, out int x, out int y);
-        return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && m_explored[y * m_textureSize + x];
-    }
-
     public bool[] GetMapData() => (bool[])m_explored.Clone();
 
     public void SetMapData(bool[] data)
@@ -256,29 +228,10 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save };
         m_pins.Add(pin);
         return pin;
     }
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
-
-    // As a click on the map does: the nearest pin within radius goes.
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData nearest = null;
-        float best = radius;
-        foreach (PinData pin in m_pins)
-        {
-            float d = Utils.DistanceXZ(pin.m_pos, pos);
-            if (d < best)
-            {
-                best = d;
-                nearest = pin;
-            }
-        }
-        if (nearest == null) return false;
-        m_pins.Remove(nearest);
-        return true;
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ObjectDB and Recipe (not the game's code): written from RavenIsle's calls.
+// Stand-in for Valheim's ObjectDB (not the game's code): written from RavenIsle's calls.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,7 +7,6 @@ public partial class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
 
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
@@ -52,14 +51,4 @@ public partial class ObjectDB : MonoBehaviour
             if (se != null && se.NameHash() == nameHash) return se;
         return null;
     }
-}
-
-public partial class Recipe : ScriptableObject
-{
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

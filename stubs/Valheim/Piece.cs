@@ -5,25 +5,19 @@ using UnityEngine;
 
 public partial class Piece : StaticTarget
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads, Max, All = 100 }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
 
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None, Fire, Bed }
 
     [Serializable]
     public partial class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
-    public static readonly List<Piece> s_allPieces = new List<Piece>();
-
     public new string m_name = "";
-    public string m_description = "";
     public Sprite m_icon;
     public new bool m_enabled = true;
     public PieceCategory m_category;
@@ -32,7 +26,6 @@ public partial class Piece : StaticTarget
     public bool m_groundPiece;
     public bool m_canBeRemoved = true;
     public bool m_allowedInDungeons;
-    public Heightmap.Biome m_onlyInBiome;
     public CraftingStation m_craftingStation;
     public EffectList m_placeEffect = new EffectList();
     public Requirement[] m_resources = new Requirement[0];
@@ -44,13 +37,7 @@ public partial class Piece : StaticTarget
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
-        s_allPieces.Add(this);
         m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L);
-    }
-
-    public void OnDestroy()
-    {
-        s_allPieces.Remove(this);
     }
 
     // A chest with something in it can't be taken apart.
@@ -75,8 +62,6 @@ public partial class Piece : StaticTarget
 
     public long GetCreator() => m_creator;
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-
     // What the piece cost, back on the ground where it stood.
     public void DropResources()
     {
@@ -91,8 +76,6 @@ public partial class Piece : StaticTarget
 public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public List<Piece> m_availablePieces = new List<Piece>();
     public Piece m_selected;
 
@@ -122,7 +105,6 @@ public partial class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
 
     public new string m_name = "";
-    public Sprite m_icon;
     public float m_rangeBuild = 10f;
     public ZNetView m_nview;
 

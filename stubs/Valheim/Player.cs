@@ -4,7 +4,7 @@ using UnityEngine;
 
 public partial class Player : Humanoid
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+    public enum PlacementStatus { Valid, Invalid, NoBuildZone, PrivateZone, NoTeleportArea, NotInDungeon }
 
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -359,30 +359,6 @@ public partial class Player : Humanoid
     {
         foreach (Piece.Requirement req in requirements)
             if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
-    }
-
-    // Hammers a piece away, if the game allows it.
-    public bool RemovePiece(Piece piece)
-    {
-        if (piece == null || !piece.m_canBeRemoved) return false;
-        if (Location.IsInsideNoBuildLocation(piece.transform.position))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_nobuildzone");
-            return false;
-        }
-        if (!piece.CanBeRemoved())
-        {
-            Message(MessageHud.MessageType.Center, "$msg_cantremovenow");
-            return false;
-        }
-        WearNTear wnt = piece.GetComponent<WearNTear>();
-        if (wnt != null) wnt.Remove();
-        else
-        {
-            piece.DropResources();
-            ZNetScene.instance.Destroy(piece.gameObject);
-        }
-        return true;
     }
 
     // The pieces the player knows: those in the build menu (enabled).

@@ -80,7 +80,6 @@ public partial class PlayerProfile
         Here.m_haveDeathPoint = true;
         Here.m_deathPoint = point;
     }
-    public void ClearDeathPoint() => Here.m_haveDeathPoint = false;
 
     public bool[] GetMapData() => Here.m_mapData;
     public void SetMapData(bool[] data) => Here.m_mapData = data;

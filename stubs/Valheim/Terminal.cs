@@ -4,19 +4,16 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public delegate void ConsoleEvent(ConsoleEventArgs args);
-public delegate object ConsoleEventFailable(ConsoleEventArgs args);
 public delegate List<string> ConsoleOptionsFetcher();
 
 // A typed line: its words, and the terminal it was typed in.
 public partial class ConsoleEventArgs
 {
     public string[] Args;
-    public string FullLine;
     public Terminal Context;
 
     public ConsoleEventArgs(string line, Terminal context)
     {
-        FullLine = line;
         Context = context;
         Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
     }
@@ -33,14 +30,8 @@ public partial class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
         public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool OnlyAdmin;
         public ConsoleEvent action;
-        public ConsoleEventFailable actionFailable;
-        public ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
         {
@@ -48,33 +39,15 @@ public partial class Terminal : MonoBehaviour
             Description = description;
             this.action = action;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            OnlyAdmin = onlyAdmin;
-            m_tabOptionsFetcher = optionsFetcher;
             commands[Command] = this;
-        }
-
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-            : this(command, description, (ConsoleEvent)null, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher, alwaysRefreshTabOptions, remoteCommand, onlyAdmin)
-        {
-            actionFailable = action;
         }
 
         public bool IsValid(Terminal context, bool skipAllowedCheck = false) => !IsCheat || context.IsCheatsEnabled();
 
-        // A failable command's answer other than true is its error, printed.
         public void RunAction(ConsoleEventArgs args)
         {
-            if (action != null)
-            {
-                action(args);
-                return;
-            }
-            object result = actionFailable?.Invoke(args);
-            if (result != null && !(result is bool ok && ok)) args.Context?.AddString("Error executing command: " + result);
+            action?.Invoke(args);
         }
     }
 

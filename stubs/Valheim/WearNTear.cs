@@ -4,9 +4,6 @@ using UnityEngine;
 public partial class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_supports = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public float m_support;
@@ -20,7 +17,6 @@ public partial class WearNTear : MonoBehaviour
         m_piece = GetComponent<Piece>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
-        m_nview.Register("RPC_Remove", RPC_Remove);
     }
 
     // Wear and support are looked at every half second.
@@ -44,8 +40,6 @@ public partial class WearNTear : MonoBehaviour
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
 
-    public float GetHealthPercentage() => GetHealth() / m_health;
-
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
@@ -61,18 +55,6 @@ public partial class WearNTear : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         if (health <= 0f) Destroy();
-    }
-
-    // Taken apart with the hammer: the owner destroys it.
-    public void Remove()
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Remove");
-    }
-
-    public void RPC_Remove(long sender)
-    {
-        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
-        Destroy();
     }
 
     // The piece breaks: what it cost drops, the effect plays, and its object (and ZDO) go.
@@ -99,11 +81,6 @@ public partial class Destructible : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
-    }
-
-    public void Damage(HitData hit)
-    {
-        if (!m_destroyed && m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
     }
 
     public void RPC_Damage(long sender, HitData hit)

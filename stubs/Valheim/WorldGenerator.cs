@@ -17,29 +17,14 @@ public partial class Heightmap : MonoBehaviour
         AshLands = 32,
         DeepNorth = 64,
         Ocean = 256,
-        Mistlands = 512,
-        All = 895
-    }
-
-    // The ground is the world generator's height.
-    public static bool GetHeight(Vector3 worldPos, out float height)
-    {
-        height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(worldPos.x, worldPos.z) : 0f;
-        return WorldGenerator.instance != null;
+        Mistlands = 512
     }
 }
 
 // A part of the world that holds one biome.
 public partial class BiomeSector
 {
-    public BiomeSector m_parent;
-    public Heightmap.Biome m_biome;
-
-    public BiomeSector(BiomeSector parent, Heightmap.Biome biome)
-    {
-        m_parent = parent;
-        m_biome = biome;
-    }
+    public BiomeSector(BiomeSector parent, Heightmap.Biome biome) { }
 }
 
 // A plain world: a round continent, Meadows in the middle, then Black Forest with swamps, then
@@ -51,13 +36,9 @@ public partial class WorldGenerator
     public const float WaterLevel = 30f;
 
     public static WorldGenerator instance;
-    public World m_world;
     public Dictionary<Heightmap.Biome, BiomeSector> m_sectors = new Dictionary<Heightmap.Biome, BiomeSector>();
 
-    public WorldGenerator(World world)
-    {
-        m_world = world;
-    }
+    public WorldGenerator(World world) { }
 
     public static void Initialize(World world)
     {
@@ -147,8 +128,6 @@ public partial class WorldGenerator
         float d = Mathf.Sqrt(x * x + y * y);
         return y < -6000f ? Mathf.Clamp((d - 8000f) / 1000f, -1f, 1f) : -1f;
     }
-
-    public static float GetAshlandsOceanGradient(Vector3 pos) => GetAshlandsOceanGradient(pos.x, pos.z);
 
     // 0 to 1: how much the Deep North's waves die away.
     public static double DeepNorthWaveFade(float wx, float wy)

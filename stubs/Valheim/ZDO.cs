@@ -20,22 +20,15 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ((int)ID * 486187739);
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
 // A networked object's data: where it is, what it is, who owns it, and its values by name hash.
 public partial class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
-
     public ZDOID m_uid;
     public bool Persistent;
-    public bool Distant;
-    public ObjectType Type;
     public uint DataRevision;
-    public uint OwnerRevision;
 
     public Vector3 m_position;
     public Quaternion m_rotation = Quaternion.identity;
@@ -46,11 +39,9 @@ public partial class ZDO
 
     public Dictionary<int, float> m_floats = new Dictionary<int, float>();
     public Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    public Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     public Dictionary<int, int> m_ints = new Dictionary<int, int>();
     public Dictionary<int, long> m_longs = new Dictionary<int, long>();
     public Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    public Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
@@ -61,14 +52,7 @@ public partial class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid)
-    {
-        if (m_owner == uid) return;
-        m_owner = uid;
-        OwnerRevision++;
-    }
 
     public void IncreaseDataRevision() => DataRevision++;
 
@@ -80,45 +64,25 @@ public partial class ZDO
         IncreaseDataRevision();
     }
 
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => Put(m_floats, hash, value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, Vector3 value) => Put(m_vec3, hash, value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(m_ints, hash, value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value ? 1 : 0);
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) => Put(m_longs, hash, value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => Put(m_strings, hash, value);
-    public void Set(string name, byte[] bytes) => Set(name.GetStableHashCode(), bytes);
-    public void Set(int hash, byte[] bytes)
-    {
-        m_byteArrays[hash] = bytes;
-        IncreaseDataRevision();
-    }
 
     private static T Get<T>(Dictionary<int, T> map, int hash, T defaultValue) => map.TryGetValue(hash, out T v) ? v : defaultValue;
 
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(m_floats, hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vec3, hash, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(m_ints, hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
 
     // Stand-in: a copy for the world's save (the game writes ZDOs to the world's file and reads them back as new ones).
     public ZDO Clone()
@@ -127,11 +91,9 @@ public partial class ZDO
         z.Created = false;
         z.m_floats = new Dictionary<int, float>(m_floats);
         z.m_vec3 = new Dictionary<int, Vector3>(m_vec3);
-        z.m_quats = new Dictionary<int, Quaternion>(m_quats);
         z.m_ints = new Dictionary<int, int>(m_ints);
         z.m_longs = new Dictionary<int, long>(m_longs);
         z.m_strings = new Dictionary<int, string>(m_strings);
-        z.m_byteArrays = new Dictionary<int, byte[]>(m_byteArrays);
         return z;
     }
 

@@ -27,9 +27,6 @@ public partial class ZNet : MonoBehaviour
     {
         public string m_name;
         public string m_host;
-        public ZDOID m_characterID;
-        public bool m_publicPosition;
-        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -37,7 +34,6 @@ public partial class ZNet : MonoBehaviour
     public static World World => m_world;
 
     public double m_netTime = 2100.0;
-    public Vector3 m_referencePosition;
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
 
     public void Awake()
@@ -65,14 +61,7 @@ public partial class ZNet : MonoBehaviour
     // The local player first in the player list (others added there by a test stay).
     public void UpdatePlayerList()
     {
-        Player p = Player.m_localPlayer;
-        var me = new PlayerInfo { m_name = Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "", m_host = "local", m_publicPosition = true };
-        if (p != null)
-        {
-            me.m_position = p.transform.position;
-            ZNetView nview = p.GetComponent<ZNetView>();
-            if (nview != null && nview.GetZDO() != null) me.m_characterID = nview.GetZDO().m_uid;
-        }
+        var me = new PlayerInfo { m_name = Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "", m_host = "local" };
         if (m_players.Count > 0 && m_players[0].m_host == "local") m_players[0] = me;
         else m_players.Insert(0, me);
     }
@@ -84,5 +73,4 @@ public partial class ZNet : MonoBehaviour
     public string GetWorldName() => m_world != null ? m_world.m_name : null;
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public List<PlayerInfo> GetPlayerList() => m_players;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
 }

@@ -38,7 +38,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     // The ground is the world generator's, there everywhere.
     public bool IsAreaReady(Vector3 point) => ZoneSystem.instance != null;

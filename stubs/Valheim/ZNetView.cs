@@ -6,16 +6,11 @@ using UnityEngine;
 // A networked object's link to its ZDO, and its RPC handlers.
 public partial class ZNetView : MonoBehaviour
 {
-    public const long Everybody = 0L;
-
     public static bool m_forceDisableInit;
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
 
     public bool m_persistent;
-    public bool m_distant;
-    public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     public ZDO m_zdo;
     public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -38,8 +33,6 @@ public partial class ZNetView : MonoBehaviour
             int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
             m_zdo.Persistent = m_persistent;
-            m_zdo.Distant = m_distant;
-            m_zdo.Type = m_type;
             m_zdo.SetRotation(transform.rotation);
         }
         m_zdo.Created = true;
@@ -54,23 +47,10 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership()
-    {
-        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
     public void ResetZDO() => m_zdo = null;
-
-    // Gone from the world: its ZDO and its object.
-    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // To the owner (this session), or to everybody.
     public void InvokeRPC(string method, params object[] parameters)

@@ -23,15 +23,8 @@ public partial class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    // To the server, which is this session.
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(m_id, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -50,12 +43,6 @@ public partial class ZRoutedRpc
 
     // Stand-in: a call arriving as if another player (sender) had made it.
     public void DeliverFrom(long sender, string methodName, params object[] parameters) => Handle(m_functions, sender, methodName, parameters);
-
-    public void DeliverFrom(long sender, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindView(targetZDO) : null;
-        if (view != null) Handle(view.m_functions, sender, methodName, parameters);
-    }
 
     private void Record(long target, string method, object[] parameters)
     {

@@ -13,7 +13,6 @@ public partial class ZoneSystem : MonoBehaviour
         public GameObject m_prefab;
         public int m_hash;
         public float m_exteriorRadius = 20f;
-        public float m_interiorRadius;
         public bool m_noBuild = true;
 
         // Stand-in: what the game's location holds (chests by prefab name), and whether its rooms are a dungeon's, 5000 m up.
@@ -79,7 +78,7 @@ public partial class ZoneSystem : MonoBehaviour
             m_locations.Add(new ZoneLocation
             {
                 m_prefabName = row.name, m_prefab = prefab, m_hash = row.name.GetStableHashCode(),
-                m_exteriorRadius = row.radius, m_interiorRadius = row.dungeon ? row.radius : 0f, m_noBuild = row.noBuild, m_chests = chests, m_dungeon = row.dungeon,
+                m_exteriorRadius = row.radius, m_noBuild = row.noBuild, m_chests = chests, m_dungeon = row.dungeon,
             });
         }
     }
@@ -192,8 +191,6 @@ public partial class ZoneSystem : MonoBehaviour
                 Location location = go.GetComponent<Location>() ?? go.AddComponent<Location>();
                 location.m_exteriorRadius = li.m_location.m_exteriorRadius;
                 location.m_noBuild = li.m_location.m_noBuild;
-                location.m_hasInterior = li.m_location.m_dungeon;
-                location.m_interiorRadius = li.m_location.m_interiorRadius;
                 m_locationProxies[zone] = go;
             }
             if (li.m_placed) continue;
