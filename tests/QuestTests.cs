@@ -120,6 +120,7 @@ public class QuestTests
     [Fact]
     public void MuninComesToThePlayerAndGoesHome()
     {
+        Play.Run(20f); // a greeting waits 20 s after the last one, in any world
         Player p = Arrive(IsleBuilder.ArrivalPoint());
         Vector3 at = Munin.position;
         Assert.Equal((3.5f, ZoneSystem.instance.GetGroundHeight(at)), ((float)System.Math.Round(Off(at, p.transform.position), 1), at.y));
