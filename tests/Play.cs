@@ -35,7 +35,6 @@ public static class Play
     {
         Game.LeaveWorld();
         Chainloader.Unload();
-        Engine.Reset();
         Root = null;
     }
 
