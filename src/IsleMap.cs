@@ -255,6 +255,43 @@ namespace RavenIsle
 
         static RawImage[] Images(Minimap mm) => new[] { mm.m_mapImageSmall, mm.m_mapImageLarge };
 
+        // While the isle's pictures are shown, a map point (0..1) lies over the realm's square, as
+        // the picture and the fog are drawn: the windows, the player's marker and the pins follow.
+        [HarmonyPatch(typeof(Minimap), "WorldToMapPoint"), HarmonyPrefix]
+        static bool WorldToMapPoint(Minimap __instance, Vector3 p, ref float mx, ref float my)
+        {
+            if (s_shownOn != __instance)
+                return true;
+            mx = (p.x - IsleTerrain.CenterX + IsleTerrain.RealmRadius) / (2f * IsleTerrain.RealmRadius);
+            my = (p.z - IsleTerrain.CenterZ + IsleTerrain.RealmRadius) / (2f * IsleTerrain.RealmRadius);
+            return false;
+        }
+
+        [HarmonyPatch(typeof(Minimap), "MapPointToWorld"), HarmonyPrefix]
+        static bool MapPointToWorld(Minimap __instance, float mx, float my, ref Vector3 __result)
+        {
+            if (s_shownOn != __instance)
+                return true;
+            __result = new Vector3(IsleTerrain.CenterX + (2f * mx - 1f) * IsleTerrain.RealmRadius, 0f,
+                IsleTerrain.CenterZ + (2f * my - 1f) * IsleTerrain.RealmRadius);
+            return false;
+        }
+
+        // A window shows as many metres of the isle as its zoom shows of the world: the realm's square
+        // is smaller than the world's texture, so its share is widened around its centre.
+        [HarmonyPatch(typeof(Minimap), "UpdateMap"), HarmonyPostfix]
+        static void UpdateMap(Minimap __instance)
+        {
+            if (s_shownOn != __instance)
+                return;
+            float k = __instance.m_textureSize * __instance.m_pixelSize / (2f * IsleTerrain.RealmRadius);
+            foreach (RawImage img in Images(__instance))
+            {
+                Rect r = img.uvRect;
+                img.uvRect = new Rect(r.x - r.width * (k - 1f) / 2f, r.y - r.height * (k - 1f) / 2f, r.width * k, r.height * k);
+            }
+        }
+
         // The isle's picture. Drawn in the background, it is fogged sea until done (a failed one is
         // drawn here); else it is drawn here and now.
         static Texture Picture(Minimap mm)

@@ -107,6 +107,32 @@ public class MapTests
         Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "Keeper's Camp");
     }
 
+    // On the isle the windows lie over the realm's square, as many metres wide as at home; so do the pins.
+    [Fact]
+    public void TheMapWindowsLieOverTheIsleOnTheIsle()
+    {
+        Player p = Play.World();
+        Vector3 home = p.transform.position;
+        Minimap mm = Minimap.instance;
+        Play.Run(0.2f);
+        Rect atHome = mm.m_mapImageSmall.uvRect;
+        Go(p, IsleBuilder.KeeperPoint());
+        Rect r = mm.m_mapImageSmall.uvRect;
+        Vector3 at = p.transform.position;
+        float side = 2f * IsleTerrain.RealmRadius;
+        Assert.Equal((at.x - IsleTerrain.CenterX) / side + 0.5f, r.x + r.width / 2f, 4);
+        Assert.Equal((at.z - IsleTerrain.CenterZ) / side + 0.5f, r.y + r.height / 2f, 4);
+        Assert.Equal(atHome.width * mm.m_textureSize * mm.m_pixelSize, r.width * side, 2);
+        Vector3 camp = mm.m_pins.Single(pin => pin.m_name == "Keeper's Camp").m_pos;
+        mm.WorldToMapPoint(camp, out float mx, out float my);
+        Assert.InRange(mx, r.x, r.x + r.width);
+        Assert.InRange(my, r.y, r.y + r.height);
+        Assert.True(Realm.Distance2D(mm.MapPointToWorld(mx, my), camp) < 0.1f);
+
+        Go(p, home);
+        Assert.Equal(atHome, mm.m_mapImageSmall.uvRect);
+    }
+
     // Kept until ready, sent in batches and whole, merged from others; own packets and, sharing off, all ignored.
     [Fact]
     public void TheIsleMapIsSharedWithTheOtherPlayers()

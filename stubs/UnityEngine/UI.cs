@@ -9,5 +9,9 @@ namespace UnityEngine.UI
 
     public partial class MaskableGraphic : Graphic { }
 
-    public partial class RawImage : MaskableGraphic { }
+    // The share of its texture it shows, 0..1.
+    public partial class RawImage : MaskableGraphic
+    {
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+    }
 }

@@ -42,6 +42,8 @@ public partial class Minimap : MonoBehaviour
     public float m_exploreRadius = 100f;
     public float m_exploreInterval = 2f;
     public float m_exploreTimer;
+    public float m_smallZoom = 0.01f;
+    public float m_largeZoom = 0.1f;
 
     public Texture2D m_mapTexture;
     public Texture2D m_forestMaskTexture;
@@ -156,6 +158,28 @@ public partial class Minimap : MonoBehaviour
         py = Mathf.RoundToInt(p.z / m_pixelSize + half);
     }
 
+    // A map point is the world point over the texture, 0..1 from its edge.
+    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
+    {
+        float half = m_textureSize / 2f;
+        mx = (p.x / m_pixelSize + half) / m_textureSize;
+        my = (p.z / m_pixelSize + half) / m_textureSize;
+    }
+
+    public Vector3 MapPointToWorld(float mx, float my)
+    {
+        float half = m_textureSize / 2f;
+        return new Vector3((mx * m_textureSize - half) * m_pixelSize, 0f, (my * m_textureSize - half) * m_pixelSize);
+    }
+
+    // Each window shows its zoom's share of the map, centred on the player.
+    private void UpdateMap(Player player)
+    {
+        WorldToMapPoint(player.transform.position, out float mx, out float my);
+        m_mapImageSmall.uvRect = new Rect(mx - m_smallZoom / 2f, my - m_smallZoom / 2f, m_smallZoom, m_smallZoom);
+        m_mapImageLarge.uvRect = new Rect(mx - m_largeZoom / 2f, my - m_largeZoom / 2f, m_largeZoom, m_largeZoom);
+    }
+
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public void SetMapMode(MapMode mode)
@@ -168,7 +192,11 @@ public partial class Minimap : MonoBehaviour
     public void Update()
     {
         Player p = Player.m_localPlayer;
-        if (p != null) UpdateExplore(Time.deltaTime, p);
+        if (p != null)
+        {
+            UpdateExplore(Time.deltaTime, p);
+            UpdateMap(p);
+        }
         if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         else if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape))
         {
