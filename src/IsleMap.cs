@@ -43,6 +43,9 @@ namespace RavenIsle
         {
             Hide();
             Explored = null;
+            if (s_fog != null) UnityEngine.Object.Destroy(s_fog);
+            if (s_picture != null) UnityEngine.Object.Destroy(s_picture);
+            if (s_sea != null) UnityEngine.Object.Destroy(s_sea);
             s_fog = s_picture = s_sea = null;
             s_shownOn = null;
             s_dirty = false;
@@ -142,6 +145,7 @@ namespace RavenIsle
             var px = new Color[Size * Size];
             for (int i = 0; i < px.Length; i++)
                 px[i] = Explored[i] ? Color.clear : Color.white;
+            if (s_fog != null) UnityEngine.Object.Destroy(s_fog);
             s_fog = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = "RavenIsle_fog" };
             s_fog.SetPixels(px);
             s_fog.Apply();

@@ -42,7 +42,7 @@ namespace RavenIsle
             }
             if (best == double.MaxValue) return null;
             int m = Round50(System.Math.Sqrt(best));
-            return m < 50
+            return System.Math.Sqrt(best) < 50
                 ? "Nearest unopened chest: right here, within 50 m"
                 : "Nearest unopened chest: about " + m + " m " + Compass(nx - px, nz - pz) + " of you";
         }

@@ -122,7 +122,7 @@ namespace RavenIsle
             Effects.Spawn("vfx_spawn_large", pos);
             Effects.Spawn("sfx_spawn", pos);
 
-            if (RavenIslePlugin.WardenOnlyPlayers.Value && ZoneSystem.instance != null
+            if (ZoneSystem.instance != null
                 && ZoneSystem.instance.GetGroundHeight(pos, out float ground))
             {
                 if (Mathf.Abs(ground - pos.y) > 0.05f)
