@@ -42,7 +42,7 @@ namespace RavenIsle
             }
             if (best == double.MaxValue) return null;
             int m = Round50(System.Math.Sqrt(best));
-            return System.Math.Sqrt(best) < 50
+            return best < 50 * 50
                 ? "Nearest unopened chest: right here, within 50 m"
                 : "Nearest unopened chest: about " + m + " m " + Compass(nx - px, nz - pz) + " of you";
         }
