@@ -175,7 +175,7 @@ public static class Keeper
         fwd.y = 0f;
         fwd = fwd.sqrMagnitude >= 0.01f ? fwd.normalized : Vector3.forward;
         List<float[]> open = new();
-        List<Vector3> at6 = new();
+        List<Vector3> spots = new();
         foreach (float ang in Angles)
         {
             Vector3 dir = Quaternion.Euler(0f, ang, 0f) * fwd;
@@ -185,11 +185,11 @@ public static class Keeper
             bool blocked = !ground || Physics.CheckSphere(pos + Vector3.up * 0.9f, 0.35f, s_solidMask,
                 QueryTriggerInteraction.Ignore);
             open.Add(new[] { gy, blocked ? 1f : 0f });
-            at6.Add(pos);
+            spots.Add(pos);
         }
         int best = MuninComes.PickSpot(open, p.transform.position.y, ZoneSystem.instance.m_waterLevel);
         if (best < 0) return false;
-        at = at6[best];
+        at = spots[best];
         return true;
     }
 
@@ -245,7 +245,6 @@ public static class Keeper
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(spot, out float gy))
                 spot.y = gy;
             else spot.y = Realm.Sample(spot.x, spot.z).Height;
-            spot.y += 0f;
         }
 
         GameObject kp = new("RavenIsle_Munin");
@@ -337,10 +336,10 @@ public static class Keeper
                       : " kept ('Munin easy to talk to' is off, it can catch the use key before the talk area): " + solid) + ".");
         }
 
-        KeeperNpc npcReg = cols.AddComponent<KeeperNpc>();
-        npcReg.m_root = kp.transform;
-        npcReg.m_anim = anim;
-        npcReg.m_talk = hit;
+        KeeperNpc npc = cols.AddComponent<KeeperNpc>();
+        npc.m_root = kp.transform;
+        npc.m_anim = anim;
+        npc.m_talk = hit;
         s_keeper = kp;
     }
 
@@ -370,12 +369,12 @@ public class KeeperNpc : MonoBehaviour, Hoverable, Interactable
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || (UnityEngine.Object)user != (UnityEngine.Object)Player.m_localPlayer)
+        if (hold || user != Player.m_localPlayer)
         {
             return false;
         }
         Talk();
-        Quests.Talk((Player)(object)user);
+        Quests.Talk((Player)user);
         return true;
     }
 
