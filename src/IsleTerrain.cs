@@ -15,11 +15,11 @@ public static class IsleTerrain {
  public static void Warp(double x,double z,out double wx,out double wz){wx=x+62*IsleNoise.Fbm(x/300+7.3,z/300-1.9,3)+14*IsleNoise.Noise(x/90-3,z/90+5);wz=z+62*IsleNoise.Fbm(x/300-4.4,z/300+8.2,3)+14*IsleNoise.Noise(x/90+9,z/90-2);}
  public static double CoastRadius(double th){double a=th*Math.PI/180,s=Math.Sin(a),c=Math.Cos(a);
   double R=IslandRadius
-   +BorderNE*IsleNoise.Fbm(s*1.7+3.1,c*1.7-2.2,4)
+   +45*IsleNoise.Fbm(s*1.7+3.1,c*1.7-2.2,4)
    +18*IsleNoise.Fbm(s*6+11,c*6+7,2);                      // small bays/points
   // notches and points
   R-=92*IsleNoise.Smooth(1-AngDist(th,180)/15);R-=55*IsleNoise.Smooth(1-AngDist(th,-98)/9);R+=34*IsleNoise.Smooth(1-AngDist(th,4)/28);R+=28*IsleNoise.Smooth(1-AngDist(th,112)/14);
-  R+=22*IsleNoise.Smooth(1-AngDist(th,-158)/GateLanding);
+  R+=22*IsleNoise.Smooth(1-AngDist(th,-158)/10);
   return R;}
  public static IsleRegion LandRegionW(double thw){
   if(AngDiff(thw,BorderWN)>=0&&AngDiff(thw,BorderNE)<0)return IsleRegion.Frostpeak;if(AngDiff(thw,BorderNE)>=0&&AngDiff(thw,BorderES)<0)return IsleRegion.Ashfields;if(AngDiff(thw,BorderES)>=0&&AngDiff(thw,BorderSW)<0)return IsleRegion.Landing;return IsleRegion.Mistwood;}
@@ -28,12 +28,12 @@ public static class IsleTerrain {
  public static double RegionHeight(IsleRegion reg,double x,double z,double r){
   switch(reg){
    case IsleRegion.Landing: {
-     double h=38+6*IsleNoise.Fbm(x/110+4,z/110+1,3)+2.5*IsleNoise.Fbm(x/30,z/30,2)+GateLanding*IsleNoise.SmoothRange(330,130,r);
+     double h=38+6*IsleNoise.Fbm(x/110+4,z/110+1,3)+2.5*IsleNoise.Fbm(x/30,z/30,2)+10*IsleNoise.SmoothRange(330,130,r);
      double creek=CreekDistance(x,z);return h-5.5*IsleNoise.Smooth(1-creek/26);}
   case IsleRegion.Mistwood: return 40+9*IsleNoise.Fbm(x/120-3,z/120+8,3)+16*Math.Pow(IsleNoise.Ridged(x/70+2,z/70-6,3),2.2)+8*IsleNoise.SmoothRange(330,130,r);
   case IsleRegion.Ashfields: return 61+6*IsleNoise.Fbm(x/85+9,z/85+2,3)+3.5*Math.Abs(IsleNoise.Noise(x/18+1,z/18+3))+7*IsleNoise.SmoothRange(330,130,r)+Craters(x,z);
   case IsleRegion.Frostpeak: return 86+7*IsleNoise.Fbm(x/100-6,z/100-4,3)+3*IsleNoise.Ridged(x/35,z/35,2)+40*IsleNoise.SmoothRange(430,120,r);
-  case IsleRegion.Summit: return 140;default:return 20;}}
+  case IsleRegion.Summit: return SummitTop;default:return 20;}}
  // volcanic craters: x, z, radius, bowl depth
  static readonly double[,] CraterList={{430,-95,46,9},{190,115,30,7},{360,230,34,8}};
  // creek on the landing: centerline points
@@ -42,7 +42,7 @@ public static class IsleTerrain {
  static readonly double[,] SpireList={{-300,-55,14,46},{-372,40,11,34},{-245,135,13,52},{-440,-170,9,30},{-200,-225,10,38},{-445,150,12,36},{-170,255,8,28},{-352,240,11,42},{-495,-45,8,26},{-235,30,9,32},{-395,-10,7,24},{-292,-245,9,30},{-150,120,7,22},{-520,70,7,24}};
  // sea stacks: x, z, radius, height
  static readonly double[,] StackList={{560,140,9,42},{600,-90,7,30},{470,380,10,50},{110,660,8,46},{-240,590,9,52},{520,300,6,28},{-60,700,6,30},{-640,-260,7,24},{380,-470,8,34}};
- static double Craters(double x,double z){double add=0;for(int i=0;i<CraterList.GetLength(0);i++){double dx=x-CraterList[i,0],dz=z-CraterList[i,1],r=CraterList[i,2];if(Math.Abs(dx)>r*1.8||Math.Abs(dz)>r*1.8)continue;double d=Math.Sqrt(dx*dx+dz*dz)*(1+0.08*IsleNoise.Noise(dx/GateLanding+i,dz/GateLanding));
+ static double Craters(double x,double z){double add=0;for(int i=0;i<CraterList.GetLength(0);i++){double dx=x-CraterList[i,0],dz=z-CraterList[i,1],r=CraterList[i,2];if(Math.Abs(dx)>r*1.8||Math.Abs(dz)>r*1.8)continue;double d=Math.Sqrt(dx*dx+dz*dz)*(1+0.08*IsleNoise.Noise(dx/10+i,dz/10));
    double rim=6*Math.Exp(-Math.Pow((d-r)/(r*0.18),2)),bowl=-CraterList[i,3]*IsleNoise.Smooth(1-d/r);add+=rim+bowl;}return add;}
  public static bool InCraterLake(double x,double z){for(int i=0;i<CraterList.GetLength(0);i++){double dx=x-CraterList[i,0],dz=z-CraterList[i,1];if(dx*dx+dz*dz<Math.Pow(CraterList[i,2]*0.55,2))return true;}return false;}
  static double CreekDistance(double x,double z){double d=1e9;for(int i=0;i+1<CreekPts.GetLength(0);i++)d=Math.Min(d,IsleLayout.DistToSegment(x,z,CreekPts[i,0],CreekPts[i,1],CreekPts[i+1,0],CreekPts[i+1,1]));return d+4*IsleNoise.Noise(x/20,z/20);}
@@ -52,7 +52,7 @@ public static class IsleTerrain {
  static readonly double[] RegionCentreAngle={0,180,-90,90,0,0}; static readonly object s_lock=new object();
  static void EnsureRidges(){if(s_ridgesReady)return;lock(s_lock){if(s_ridgesReady)return;
   foreach(var r in Ridges){r.ASign=AngDiff(RegionCentreAngle[(int)r.A],r.Angle)>0?1:-1;
-   if(r.Gate){double best=1e9,bx=0,bz=0;double ar=r.Angle*Math.PI/180;double px=GateRadius*Math.Sin(ar),pz=GateRadius*Math.Cos(ar);for(double dx=-70;dx<=70;dx++)for(double dz=-70;dz<=70;dz++){var cx=px+dx;var cz=pz+dz;double wx,wz;Warp(cx,cz,out wx,out wz);double rw=Math.Sqrt(wx*wx+wz*wz);double cost=Math.Abs(AngDiff(AngleDeg(wx,wz),r.Angle)*Math.PI/180*rw)+Math.Abs(rw-330);if(cost<best){best=cost;bx=cx;bz=cz;}}
+   if(r.Gate){double best=1e9,bx=0,bz=0;double ar=r.Angle*Math.PI/180;double px=GateRadius*Math.Sin(ar),pz=GateRadius*Math.Cos(ar);for(double dx=-70;dx<=70;dx++)for(double dz=-70;dz<=70;dz++){var cx=px+dx;var cz=pz+dz;double wx,wz;Warp(cx,cz,out wx,out wz);double rw=Math.Sqrt(wx*wx+wz*wz);double cost=Math.Abs(AngDiff(AngleDeg(wx,wz),r.Angle)*Math.PI/180*rw)+Math.Abs(rw-GateRadius);if(cost<best){best=cost;bx=cx;bz=cz;}}
     r.GateX=bx;r.GateZ=bz;double th=AngleDeg(bx,bz)*Math.PI/180;double nx=Math.Cos(th),nz=-Math.Sin(th);if(r.ASign<0){nx=-nx;nz=-nz;}r.GateFacing=AngleDeg(-nx,-nz);
    }}s_ridgesReady=true;}}
  static double ApplyRidges(double h,double thw,double rw,double x,double z,double coastR,double r){
@@ -61,9 +61,9 @@ public static class IsleTerrain {
   EnsureRidges();
   foreach(var ridge in Ridges){double ang=AngDiff(thw,ridge.Angle)*Math.PI/180*rw;double bandHalf=46+12*IsleNoise.Fbm(rw/80+ridge.Seed,ridge.Seed*3,2);if(Math.Abs(ang)>bandHalf+20)continue;
    double ha=RegionHeight(ridge.A,x,z,r),hb=RegionHeight(ridge.B,x,z,r);double low=Math.Max(ha,hb);
-   double wall=34+16*IsleNoise.Fbm(rw/70+ridge.Seed*5,ridge.Seed,3)+22*Math.Pow(IsleNoise.Ridged(rw/BorderNE+ridge.Seed,ridge.Seed*2,3),3);
+   double wall=34+16*IsleNoise.Fbm(rw/70+ridge.Seed*5,ridge.Seed,3)+22*Math.Pow(IsleNoise.Ridged(rw/45+ridge.Seed,ridge.Seed*2,3),3);
    double peak=Math.Min(low+wall,148);
-   double shore=IsleNoise.SmoothRange(coastR+60,coastR-GateLanding,rw);
+   double shore=IsleNoise.SmoothRange(coastR+60,coastR-10,rw);
    double core=Math.Pow(1-IsleNoise.Smooth(Math.Abs(ang)*(1+0.18*IsleNoise.Fbm(rw/14,ang/14+ridge.Seed,2))/bandHalf),1.35);
    double top=1.8*Math.Abs(IsleNoise.Noise(rw/11+ridge.Seed,ang/6))*core;
    double wallH=h+(peak-h)*core+top;
@@ -72,19 +72,19 @@ public static class IsleTerrain {
      h=IsleNoise.Lerp(ridgeH,gapH,gs);continue;}}
    h=ridgeH;}
   return h;}
- public static double SummitCliffAt(double thw){double th=thw*Math.PI/180;return 112+20*IsleNoise.Fbm(Math.Sin(th)*1.6+5,Math.Cos(th)*1.6-3,3);}
+ public static double SummitCliffAt(double thw){double th=thw*Math.PI/180;return SummitCliff+20*IsleNoise.Fbm(Math.Sin(th)*1.6+5,Math.Cos(th)*1.6-3,3);}
  // central summit: flat top, crown ring, fall-off to the surrounding land, ramp up the north side
  static double ApplySummit(double h,double thw,double rw,double x,double z,double r){
   double apexR=SummitCliffAt(thw)+80;
-  if(rw>apexR+GateLanding)return h;
+  if(rw>apexR+10)return h;
   double th=thw*Math.PI/180;
   double crown=14+14*Math.Pow(IsleNoise.Ridged(Math.Sin(th)*3.2+1,Math.Cos(th)*3.2-2,3),2)+6*IsleNoise.Fbm(x/20,z/20,2);
   double notch=IsleNoise.Smooth(1-AngDist(AngleDeg(x,z),0)/14);
   crown*=1-notch;
   double plateauR=66+6*IsleNoise.Fbm(Math.Sin(th)*2+7,Math.Cos(th)*2,2);
   double top;
-  if(rw<52)top=SummitTop;
-  else if(rw<plateauR)top=SummitTop+crown*IsleNoise.Smooth((rw-52)/(plateauR-52));
+  if(rw<ArenaRadius)top=SummitTop;
+  else if(rw<plateauR)top=SummitTop+crown*IsleNoise.Smooth((rw-ArenaRadius)/(plateauR-ArenaRadius));
   else{double k=(rw-plateauR)/(apexR-plateauR);top=IsleNoise.Lerp(SummitTop+crown,h,IsleNoise.Smooth(Math.Pow(IsleNoise.Clamp01(k),0.8)));
    top+=4*Math.Abs(IsleNoise.Noise(rw/9,th*9))*(1-IsleNoise.Clamp01(k));}
   double res=Math.Max(h,top);
@@ -114,7 +114,7 @@ public static class IsleTerrain {
   h=Math.Max(h,Pillars(StackList,x,z,Math.Min(h,24))); // sea stacks
   if(withSites)h=IsleLayout.ApplyFlatten(x,z,h);
   IsleRegion region=inward<-2?IsleRegion.Sea:reg;
-  if(rw<SummitCliffAt(th)+GateLanding)region=IsleRegion.Summit;
+  if(rw<SummitCliffAt(th)+10)region=IsleRegion.Summit;
   if(region==IsleRegion.Sea&&h>33)region=reg;
   s.Height=(float)h;
   s.Region=region;
