@@ -25,8 +25,8 @@ namespace RavenIsle
         public static bool In(Vector3 p) { return In(p.x, p.z); }
 
         // The island keeps its own local metres, with its origin at world (0, -14000).
-        public static Vector3 ToWorld(double lx, double lz, float y) { return new Vector3((float)lx, y, (float)(lz - 14000.0)); }
-        public static void ToLocal(Vector3 p, out double lx, out double lz) { lx = p.x; lz = p.z + 14000f; }
+        public static Vector3 ToWorld(double lx, double lz, float y) { return new Vector3((float)lx, y, (float)(lz + IsleTerrain.CenterZ)); }
+        public static void ToLocal(Vector3 p, out double lx, out double lz) { lx = p.x; lz = p.z - IsleTerrain.CenterZ; }
 
         // ---- Sampling (cached per thread: world generation runs on many) ----
 
@@ -43,7 +43,7 @@ namespace RavenIsle
         public static IsleSample Sample(float wx, float wz)
         {
             if (t_has && t_x == wx && t_z == wz) return t_s;
-            t_s = IsleTerrain.Sample(wx, wz + 14000f);
+            t_s = IsleTerrain.Sample(wx, wz - IsleTerrain.CenterZ);
             t_x = wx; t_z = wz; t_has = true; return t_s;
         }
 

@@ -97,7 +97,7 @@ namespace RavenIsle {
     static void WaterSurface(WaterVolume __instance, Vector3 point, ref float __result) {
       if (__instance.m_forceDepth >= 0f) return;
       if (!Realm.In(point.x, point.z)) return;
-      if (Realm.Distance2D(point, Realm.ToWorld(0d, 0d, 0f)) > 1600f) return;
+      if (Realm.Distance2D(point, Realm.ToWorld(0d, 0d, 0f)) > IsleTerrain.SeaRadius) return;
       if (Utils.LengthXZ(point) > 10500f) __result += 100f;
     }
 
@@ -136,7 +136,7 @@ namespace RavenIsle {
       }
     }
 
-    public static bool InOurSea(Vector3 p) => Realm.In(p) && Realm.Distance2D(p, Realm.ToWorld(0d, 0d, 0f)) < 1600f;
+    public static bool InOurSea(Vector3 p) => Realm.In(p) && Realm.Distance2D(p, Realm.ToWorld(0d, 0d, 0f)) < IsleTerrain.SeaRadius;
 
     [HarmonyPatch(typeof(EnvMan), "UpdateWind")]
     [HarmonyTranspiler]

@@ -151,7 +151,7 @@ namespace RavenIsle
     public class HuntFix : MonoBehaviour
     {
         public static bool Wants(string prefab)
-            => prefab == "RI_BarrowWarden" || prefab == "Draugr_Elite" || prefab == "Draugr_Ranged";
+            => prefab == Warden.PrefabName || prefab == "Draugr_Elite" || prefab == "Draugr_Ranged";
 
         private void Start()
         {
@@ -344,7 +344,7 @@ namespace RavenIsle
                 Warden.s_spawning = true;
                 try { m = Instantiate(prefab, at, Quaternion.identity); }
                 finally { Warden.s_spawning = false; }
-                m.GetComponent<ZNetView>()?.GetZDO()?.Set("sylero_ri_stars", true);
+                m.GetComponent<ZNetView>()?.GetZDO()?.Set(IsleHooks.StarsDone, true);
                 m.GetComponent<BaseAI>()?.Alert();
                 risen++;
             }
