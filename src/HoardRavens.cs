@@ -135,11 +135,11 @@ namespace RavenIsle
             var lamp = new GameObject("glow");
             lamp.transform.SetParent(m_raven.transform, false);
             lamp.transform.localPosition = new Vector3(0f, 0.6f, 0f);
-            var lightL = lamp.AddComponent<Light>();
-            lightL.type = LightType.Point;
-            lightL.color = new Color(0.35f, 0.62f, 1f);
-            lightL.range = 6f; lightL.intensity = 2.5f;
-            lightL.shadows = LightShadows.None;
+            var light = lamp.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = new Color(0.35f, 0.62f, 1f);
+            light.range = 6f; light.intensity = 2.5f;
+            light.shadows = LightShadows.None;
 
             HoardRavens.Log("Hoard raven placed: " + m_id + " (" + Utils.GetPrefabName(gameObject) + ") at " + at.ToString("F1"));
         }

@@ -107,10 +107,10 @@ namespace RavenIsle
                     case "beacons":
                         var names = new[] { "east of the Landing", "west of the Landing", "on the Mistwood shore, far west" };
                         var burning = new System.Collections.Generic.List<string>();
-                        var out_ = new System.Collections.Generic.List<string>();
+                        var dark = new System.Collections.Generic.List<string>();
                         for (int i = 0; i < 3; i++)
-                            (s.Beacons[i] ? burning : out_).Add(names[i]);
-                        hints.Add("Still dark: " + string.Join("; ", out_.ToArray()) + ". Feed each one wood (use it with wood in your inventory).");
+                            (s.Beacons[i] ? burning : dark).Add(names[i]);
+                        hints.Add("Still dark: " + string.Join("; ", dark.ToArray()) + ". Feed each one wood (use it with wood in your inventory).");
                         if (burning.Count > 0)
                             hints.Add("Burning: " + string.Join("; ", burning.ToArray()) + ".");
                         break;
@@ -271,7 +271,7 @@ namespace RavenIsle
             s.HoardRavens = RavenIslePlugin.HoardRavensOn.Value;
             Vector3 pos = p.transform.position;
             s.PlayerX = pos.x;
-            s.PlayerZ = pos.z + 14000f;
+            s.PlayerZ = pos.z - IsleTerrain.CenterZ;
             s.SkullPower = RavenIslePlugin.SkullPower.Value;
             s.SkullLaid = IsleState.Has("skull_laid");
             s.HasWatch = Rewards.HasPower(p);

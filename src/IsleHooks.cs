@@ -33,7 +33,7 @@ namespace RavenIsle
         // True stars: creatures in the tough regions get the level their health stands for; the
         // level the game would have given them is kept on the ZDO.
         internal const string OldLevelKey = "sylero_ri_oldlevel";
-        internal static readonly int OldLevelHash = StringExtensionMethods.GetStableHashCode("sylero_ri_oldlevel");
+        internal static readonly int OldLevelHash = StringExtensionMethods.GetStableHashCode(OldLevelKey);
         internal const string StarsDone = "sylero_ri_stars";
         internal const string LootDone = "sylero_ri_lootdone";
         private static Character s_fresh; // the one created in this frame: its level is its own
@@ -285,9 +285,6 @@ namespace RavenIsle
             ResetTrueStars();
         }
 
-        // The isle's centre in world coordinates (the terrain and the layout are relative to it).
-        private const float CenterX = 0f;
-        private const float CenterZ = -14000f;
         private static bool s_ridgeArmed = true;
         private static float s_ridgeLast = -999f;
 
@@ -303,8 +300,8 @@ namespace RavenIsle
         {
             if (!RavenIslePlugin.RidgeWarning.Value || !RavenIslePlugin.Curse.Value || Sealed(reg)) return;
             Vector3 pos = p.transform.position;
-            double x = pos.x - CenterX;
-            double z = pos.z - CenterZ;
+            double x = pos.x - IsleTerrain.CenterX;
+            double z = pos.z - IsleTerrain.CenterZ;
             foreach (string id in new[] { "ember_gate", "frost_gate" })
             {
                 IsleSite gate = IsleLayout.Get(id);
@@ -339,7 +336,7 @@ namespace RavenIsle
             for (int i = 0; i < 8; i++)
             {
                 double angle = i * Math.PI / 4d;
-                low = Math.Min(low, (double)IsleTerrain.Sample(x + Math.Sin(angle) * 14d, z + Math.Cos(angle) * 14d).Height);
+                low = Math.Min(low, IsleTerrain.Sample(x + Math.Sin(angle) * 14d, z + Math.Cos(angle) * 14d).Height);
             }
             if (pos.y - low < 6d || !s_ridgeArmed || Time.time - s_ridgeLast < 60f) return;
             s_ridgeArmed = false;
@@ -475,16 +472,16 @@ namespace RavenIsle
             NoteConversion(c, reg, gameLevel, old, trueLevel, what);
         }
 
-        private static void NoteConversion(Character c, IsleRegion reg, int gameLevel, int old, int lt, string what)
+        private static void NoteConversion(Character c, IsleRegion reg, int gameLevel, int old, int trueLevel, string what)
         {
             if (what.StartsWith("existing")) s_convOld++;
             else s_convNew++;
             if (s_convLogs >= 10) return;
             s_convLogs++;
             RavenIslePlugin.Log.LogInfo("True stars: " + Utils.GetPrefabName(c.gameObject) + " in " + reg + ", level " + gameLevel
-                + " -> 1.1.0 level " + old + " -> true level " + lt
-                + ", leftover health x" + TrueStars.HealthLeft(old, lt, RavenIslePlugin.HealthFor(reg)).ToString("0.###")
-                + ", damage x" + TrueStars.DamageLeft(old, lt, RavenIslePlugin.DamageFor(reg)).ToString("0.###") + " (" + what + ")");
+                + " -> 1.1.0 level " + old + " -> true level " + trueLevel
+                + ", leftover health x" + TrueStars.HealthLeft(old, trueLevel, RavenIslePlugin.HealthFor(reg)).ToString("0.###")
+                + ", damage x" + TrueStars.DamageLeft(old, trueLevel, RavenIslePlugin.DamageFor(reg)).ToString("0.###") + " (" + what + ")");
         }
 
         internal static void TrueStarsTick(float dt)
@@ -493,7 +490,7 @@ namespace RavenIsle
             {
                 s_trueLogged = true;
                 RavenIslePlugin.Log.LogInfo("True stars on the isle: " + (RavenIslePlugin.TrueStars.Value
-                    ? "on (tough creatures get the level their health stands for, up to " + 11 + "; health, damage and drops as before)"
+                    ? "on (tough creatures get the level their health stands for, up to " + TrueStars.MaxLevel + "; health, damage and drops as before)"
                     : "off (two stars at most, as before)"));
             }
             s_convMinute += dt;

@@ -543,13 +543,13 @@ namespace RavenIsle
             Effects.MakeLocalVisual(visual);
             // move it so its lowest point rests on the stone, centred on the altar
             Bounds h = new Bounds(holder.transform.position, Vector3.zero);
-            bool any2 = false;
+            bool anyVisual = false;
             foreach (Renderer r in visual.GetComponentsInChildren<Renderer>())
             {
-                if (!any2) { h = r.bounds; any2 = true; }
+                if (!anyVisual) { h = r.bounds; anyVisual = true; }
                 else h.Encapsulate(r.bounds);
             }
-            if (any2)
+            if (anyVisual)
                 holder.transform.position += new Vector3(b.center.x - h.center.x, b.max.y - h.min.y, b.center.z - h.center.z);
             m_skull = holder;
             RavenIslePlugin.Log.LogInfo("The Warden's skull shown on the altar at " + holder.transform.position.ToString("0.00")
@@ -618,13 +618,13 @@ namespace RavenIsle
         }
 
         [HarmonyPatch(typeof(WearNTear), "RPC_Damage"), HarmonyPrefix]
-        static bool WntDamage(WearNTear __instance)
+        static bool WntRpcDamage(WearNTear __instance)
         {
             return !RavenIslePlugin.Protect.Value || !IsProtected(__instance);
         }
 
         [HarmonyPatch(typeof(WearNTear), "Damage"), HarmonyPrefix]
-        static bool WntDamage2(WearNTear __instance)
+        static bool WntDamage(WearNTear __instance)
         {
             return !RavenIslePlugin.Protect.Value || !IsProtected(__instance);
         }

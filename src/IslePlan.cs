@@ -253,12 +253,12 @@ namespace RavenIsle
             double ar = y * Math.PI / 180;
             double cx = Math.Cos(ar), cz = -Math.Sin(ar);   // east / north in yaw-y convention
             double under = Ground(s.X, s.Z);
-            double ax_ = arch.Solid.MinX; double aw = arch.Solid.MaxX - ax_;
+            double archMinX = arch.Solid.MinX; double aw = arch.Solid.MaxX - archMinX;
 
             // posts at the lane mouths
             for (int sg = 1; sg >= -1; sg -= 2)
             {
-                double ox = sg > 0 ? -ax_ : ax_;
+                double ox = sg > 0 ? -archMinX : archMinX;
                 L.Add(new PlanItem { Prefab = Gate, X = s.X + cx * ox, Z = s.Z + cz * ox,
                                      Y = under - 0.02, Yaw = (float)Norm(sg > 0 ? y : y + 180),
                                      Id = which, Part = isleId });
@@ -318,8 +318,8 @@ namespace RavenIsle
         // time; each unbroken stretch becomes one run.
         public static List<List<CrestPoint>> TraceRidge(int ridge)
         {
-            double deg; IsleRegion a, b; bool lit;
-            IsleTerrain.RidgeInfo(ridge, out deg, out a, out b, out lit);
+            double deg; IsleRegion a, b; bool gate;
+            IsleTerrain.RidgeInfo(ridge, out deg, out a, out b, out gate);
             var runs = new List<List<CrestPoint>>();
             List<CrestPoint> cur = null;
             for (double r = 92; r < 720; r += 1.0)
@@ -348,15 +348,15 @@ namespace RavenIsle
         }
 
         // Points every WardSpacing metres along each run, each moved to the
-        // flattest footprint nearby. Lit ridges skip the stretch near the
+        // flattest footprint nearby. Ridges with a gate skip the stretch near the
         // gate ring.
         public static List<double[]> ComputeWardSpots()
         {
             var all = new List<double[]>();
             for (int rk = 0; rk < IsleTerrain.RidgeCount; rk++)
             {
-                double deg; IsleRegion a, b; bool lit;
-                IsleTerrain.RidgeInfo(rk, out deg, out a, out b, out lit);
+                double deg; IsleRegion a, b; bool gate;
+                IsleTerrain.RidgeInfo(rk, out deg, out a, out b, out gate);
                 foreach (var run in TraceRidge(rk))
                 {
                     var seg = new double[run.Count];
@@ -368,7 +368,7 @@ namespace RavenIsle
                         double u = (d - seg[k - 1]) / Math.Max(1e-6, seg[k] - seg[k - 1]);
                         double ax = run[k - 1].X + (run[k].X - run[k - 1].X) * u;
                         double az = run[k - 1].Z + (run[k].Z - run[k - 1].Z) * u;
-                        if (lit && Math.Abs(Math.Sqrt(ax * ax + az * az) - 330) < GateKeepClear) continue;
+                        if (gate && Math.Abs(Math.Sqrt(ax * ax + az * az) - IsleTerrain.GateRadius) < GateKeepClear) continue;
                         // flattest footprint within 2 m
                         double best = 1e9, bx = ax, bz = az;
                         for (double sh = -2; sh <= 2; sh += 0.5) for (double sv = -2; sv <= 2; sv += 0.5)
@@ -431,7 +431,7 @@ namespace RavenIsle
 
 
         public static Update Migrate(List<PlanItem> plan, List<Existing> existing,
-                                     Func<double, double, bool> built)
+                                     Func<double, double, bool> free)
         {
             var u = new Update();
             var taken = new HashSet<Existing>();
@@ -439,7 +439,7 @@ namespace RavenIsle
             // Keep-or-add, nearest usable match inside 3 m, height-checked.
             foreach (var it in plan)
             {
-                bool onUntouchedGround = built(it.X, it.Z);
+                bool onUntouchedGround = free(it.X, it.Z);
                 if (!onUntouchedGround && !(it.Hoard.Length > 0)) continue;
                 Existing bestEx = null;
                 double best = 3.0;

@@ -79,13 +79,13 @@ namespace RavenIsle
                 s_rpcFor = rpc;
                 rpc.Register<string, string, string>(MsgRpc, OnMsg);
                 rpc.Register<ZPackage>(MapRpc, OnMap);
-                bool omtrta = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("mapmaker.one_map_to_rule_them_all");
+                bool oneMapFound = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("mapmaker.one_map_to_rule_them_all");
                 FileLog.Info(RavenIslePlugin.Log, "Sharing: big messages "
                     + (RavenIslePlugin.ShareMessages.Value ? "on" : "off") + ", shared isle map "
                     + (RavenIslePlugin.SharedMap.Value ? "on" : "off")
                     + (RavenIslePlugin.IslandMap.Value ? "" : " (your Island map setting is off, so "
                         + "this game neither sends nor shows it)")
-                    + "; One Map To Rule Them All " + (omtrta
+                    + "; One Map To Rule Them All " + (oneMapFound
                         ? "found (it shares the world map only; the isle's map goes through Raven "
                             + "Isle's own messages)"
                         : "not found"));
@@ -283,7 +283,7 @@ namespace RavenIsle
                 string who = pkg.ReadString();
                 byte[] body = pkg.ReadByteArray();
 
-                int n = 1048576;
+                int n = IsleMap.Size * IsleMap.Size;
                 if (kind == KindAsk || kind == KindFullAsk)
                 {
                     if (IsleMap.Explored != null)
@@ -403,28 +403,28 @@ namespace RavenIsle
         public static int MergeInto(System.Collections.BitArray dst, System.Collections.BitArray src,
             List<int> changed)
         {
-            int n = Math.Min(dst.Length, src.Length), n2 = 0, i;
+            int n = Math.Min(dst.Length, src.Length), added = 0, i;
             for (i = 0; i < n; i++)
                 if (src[i] && !dst[i])
                 {
                     dst[i] = true;
-                    n2++;
+                    added++;
                     if (changed != null) changed.Add(i);
                 }
-            return n2;
+            return added;
         }
 
         public static int MergeIndices(System.Collections.BitArray dst, int[] idx, List<int> changed)
         {
-            int n2 = 0;
+            int added = 0;
             foreach (int i in idx)
                 if (i >= 0 && i < dst.Length && !dst[i])
                 {
                     dst[i] = true;
-                    n2++;
+                    added++;
                     if (changed != null) changed.Add(i);
                 }
-            return n2;
+            return added;
         }
 
         public static int Count(System.Collections.BitArray b)
