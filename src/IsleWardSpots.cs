@@ -1,5 +1,5 @@
 namespace RavenIsle {
-// Main-island warden spots: type, x, z per entry.
+// The ward fires' spots along the ridges: ridge, x, z per entry.
 public static class IsleWardSpots {
  public static readonly double[] Data={
   0,104.2,-95.7, 0,110.9,-105.1, 0,117.7,-112.4, 0,121.7,-115.6, 0,131.7,-122.5, 0,138.6,-130.5, 0,146.6,-131.7, 0,157.6,-137.4, 0,165.7,-145, 0,172.6,-149.6,

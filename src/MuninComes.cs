@@ -5,7 +5,7 @@ namespace RavenIsle
 {
     public static class MuninComes
     {
-        // How far the player may be from Munin before she follows.
+        // How far the player may be from Munin before he follows.
         public const float FollowDistance = 12f;
         // A hop waits at least this long after the last one before it happens
         // again.
@@ -24,14 +24,14 @@ namespace RavenIsle
             {
                 return away ? "home" : "camp";
             }
-            // Under a roof she waits nearby.
+            // Under a roof he waits nearby.
             if (interior) return "wait-dungeon";
             if (!away)
             {
                 if (toCamp < ByTheFire || sinceHop < HopGap) return "camp";
                 return "come";
             }
-            // She stays while the player is within the follow distance or the
+            // He stays while the player is within the follow distance or the
             // last hop is too recent.
             if (toMunin <= FollowDistance || sinceHop < HopGap) return "stay";
             return "follow";

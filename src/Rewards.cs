@@ -577,16 +577,16 @@ namespace RavenIsle
     }
 
     /// <summary>
-    /// What the quest page and the Warden's chant show for one player.
+    /// What the task tracker shows for one player.
     /// </summary>
     public class TrackerState
     {
-        // Hrafn's silver
+        // Munin has a reward or heirlooms for this player
         public bool MuninHasSomething;
         public string Quest;
         public string QuestTitle; public string Objective;
         public bool WardenAwake, WardenSlain, WardenOnlyPlayers;
-        // the inner hoard
+        // the ravens' hoards
         public bool HoardsClaimed;
         public string HoardObjective;
         public HashSet<string> HoardsOpened = new HashSet<string>();
