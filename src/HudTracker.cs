@@ -270,8 +270,7 @@ namespace RavenIsle
             s.ChestHints = RavenIslePlugin.ChestHints.Value;
             s.HoardRavens = RavenIslePlugin.HoardRavensOn.Value;
             Vector3 pos = p.transform.position;
-            s.PlayerX = pos.x;
-            s.PlayerZ = pos.z - IsleTerrain.CenterZ;
+            Realm.ToLocal(pos, out s.PlayerX, out s.PlayerZ);
             s.SkullPower = RavenIslePlugin.SkullPower.Value;
             s.SkullLaid = IsleState.Has("skull_laid");
             s.HasWatch = Rewards.HasPower(p);

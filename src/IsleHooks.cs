@@ -300,8 +300,7 @@ namespace RavenIsle
         {
             if (!RavenIslePlugin.RidgeWarning.Value || !RavenIslePlugin.Curse.Value || Sealed(reg)) return;
             Vector3 pos = p.transform.position;
-            double x = pos.x - IsleTerrain.CenterX;
-            double z = pos.z - IsleTerrain.CenterZ;
+            Realm.ToLocal(pos, out double x, out double z);
             foreach (string id in new[] { "ember_gate", "frost_gate" })
             {
                 IsleSite gate = IsleLayout.Get(id);
